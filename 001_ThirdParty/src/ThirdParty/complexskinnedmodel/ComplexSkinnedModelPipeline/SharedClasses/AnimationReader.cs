@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework.Content;
+
+namespace GalteZo.SkinnedModel
+{
+    public class AnimationReader : ContentTypeReader<Animation>
+    {
+        protected override Animation Read(ContentReader input, Animation existingInstance)
+        {
+            TimeSpan duration = input.ReadObject<TimeSpan>();
+            List<BoneAnimation> boneAnimation = input.ReadObject<List<BoneAnimation>>();
+
+            return new Animation(boneAnimation, duration);
+        }
+    }
+}

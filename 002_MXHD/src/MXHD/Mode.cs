@@ -1,0 +1,3 @@
+namespace GalteZo {
+    public enum Mode { Playing, Editing };
+}

@@ -1,0 +1,9 @@
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+using MDE;
+using Microsoft.Xna.Framework.Media;
+using Microsoft.Xna.Framework.Audio;
+
+namespace GalteZo {
+    enum TerrainType { Track, Perimeter, TrackAndPerimeter }
+}
