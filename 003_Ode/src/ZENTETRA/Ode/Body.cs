@@ -232,7 +232,7 @@ namespace Ode
                         Geom geom = geoms[i];
                         if (geom.parent_space != null)
                         {
-                            geom.flags |= Geom.Flags.DIRTY | Geom.Flags.GEOM_AABB_BAD;
+                            geom.flags |= Geom.Flags.GEOM_DIRTY | Geom.Flags.GEOM_AABB_BAD;
                             geom.parent_space.dirty(geom);
                         }
                     }

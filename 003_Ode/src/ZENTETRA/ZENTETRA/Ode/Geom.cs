@@ -65,7 +65,8 @@ public abstract class Geom : OdeMath
     public enum CollisionFlags
     {
         None = 0,
-        IgnoreMaxPenetration = 1
+        IgnoreMaxPenetration = 1,
+        All = IgnoreMaxPenetration
     }
 
     internal int next = -1; // geom's next in the category
@@ -448,7 +449,6 @@ public abstract class Geom : OdeMath
     setCollider((int)Class.Cone, (int)Class.Sphere, Cone.CollideConeN);
     setCollider((int)Class.Cone, (int)Class.Box, Cone.CollideConeN);
 
-    setAllColliders((int)Class.Transform, GeomTransform.CollideTransform);
 #endregion Colliders
   }
 

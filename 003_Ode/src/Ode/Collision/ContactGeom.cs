@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+
+namespace Ode
+{
+    public struct ContactInfo                   // name free; reached as ContactGeom.info
+    {
+        public Ode.Joints.SurfaceParameters surface;
+        public dVector3 fdir1;
+    }
+
+    /// Reference type: colliders write through contacts[i].field.
+    public class ContactGeom
+    {
+        public dVector3 pos;
+        public dVector3 normal;                 // points into g1
+        public float depth;
+        public Geom g1, g2;
+        public Color color;                     // debug colour (always Color.Black in the code)
+        public ContactInfo info;
+    }
+
+    /// Auto-growing pool of ContactGeom objects; indexer must allocate on demand.
+    public class ContactGeomList
+    {
+        public ContactGeomList(int initialCapacity) => throw null;
+        public ContactGeom this[int i] { get => throw null; }
+        public int Count => throw null;
+    }
+
+    public class RayContactGeomComparer : IComparer<ContactGeom>
+    {
+        public int Compare(ContactGeom a, ContactGeom b) => throw null;     // by depth (distance along ray)
+    }
+}
