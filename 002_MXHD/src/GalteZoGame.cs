@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
-using SkinnedModel;
 using System.Threading;
 
 #endregion
@@ -298,7 +297,6 @@ namespace GalteZo
             }
             private void updateThreadProc()
             {
-                System.Threading.Thread.CurrentThread.SetProcessorAffinity(new[] { threadParameters.processorAffinity });
                 while (true)
                 {
                     if (started)

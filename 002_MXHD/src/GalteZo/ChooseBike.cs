@@ -54,7 +54,7 @@ namespace GalteZo
         {
             base.Load(numUpdateThreads);
 
-            biker = new Mesh(tf, null, bikerModelName);
+            biker = new Mesh(tf, null, bikerModelName, null);
             biker.Instantiate();
             biker.SetupLighting();
             biker.SetFlags(Mesh.Flags.Dynamic);
@@ -67,11 +67,11 @@ namespace GalteZo
             title = new Label(tf, "SELECT BIKE");
 
             bikes = new Choice[]{
-                new Choice(Names[0], 0, new Mesh(tf, null, bikeModelNames[0])),
-                new Choice(Names[1], 1, new Mesh(tf, null, bikeModelNames[1])),
-                new Choice(Names[2], 2, new Mesh(tf, null, bikeModelNames[2])),
-                new Choice(Names[3], 3, new Mesh(tf, null, bikeModelNames[3])),
-                new Choice(Names[4], 4, new Mesh(tf, null, bikeModelNames[4]))
+                new Choice(Names[0], 0, new Mesh(tf, null, bikeModelNames[0], null)),
+                new Choice(Names[1], 1, new Mesh(tf, null, bikeModelNames[1], null)),
+                new Choice(Names[2], 2, new Mesh(tf, null, bikeModelNames[2], null)),
+                new Choice(Names[3], 3, new Mesh(tf, null, bikeModelNames[3], null)),
+                new Choice(Names[4], 4, new Mesh(tf, null, bikeModelNames[4], null))
             };
 
             bikers = new Choice[]{

@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
 using System.Collections.Generic;
-using SkinnedModelLib;
 using System.IO;
 using Microsoft.Xna.Framework.GamerServices;
 using GalteZo.SkinnedModel;
@@ -1065,17 +1064,17 @@ Profiler.ToString(), TunableManager.ToString());
             spriteBatch = new SpriteBatch(GraphicsDevice);
             customSpriteBatch = new SpriteBatch(GraphicsDevice);
 
-            bitmapFonts = new BitmapFont[(int)FontEnum.Num];
+            bitmapFonts = new BitmapFont[(int)FontEnum.NUM];
             bitmapFonts[(int)FontEnum.Small] = SafeLoad<BitmapFont>("Fonts/Consolas9");
-            bitmapFonts[(int)FontEnum.Digital7XS] = SafeLoad<BitmapFont>("Fonts/digital7_22");
-            bitmapFonts[(int)FontEnum.Digital7S] = SafeLoad<BitmapFont>("Fonts/digital7_33");
-            bitmapFonts[(int)FontEnum.GunPlayXS] = SafeLoad<BitmapFont>("Fonts/GunPlay22");
-            bitmapFonts[(int)FontEnum.GunPlayS] = SafeLoad<BitmapFont>("Fonts/GunPlay32");
-            bitmapFonts[(int)FontEnum.GunPlayL] = SafeLoad<BitmapFont>("Fonts/GunPlay72");
-            bitmapFonts[(int)FontEnum.EurostileXS] = SafeLoad<BitmapFont>("Fonts/Eurostile14");
-            bitmapFonts[(int)FontEnum.EurostileS] = SafeLoad<BitmapFont>("Fonts/Eurostile22");
-            bitmapFonts[(int)FontEnum.EurostileL] = SafeLoad<BitmapFont>("Fonts/Eurostile33");
-            soundInstancers = new SoundInstancer[(int)SoundEnum.Num];
+            bitmapFonts[(int)FontEnum.Digital_Small] = SafeLoad<BitmapFont>("Fonts/digital7_22");
+            bitmapFonts[(int)FontEnum.Digital_Big] = SafeLoad<BitmapFont>("Fonts/digital7_33");
+            bitmapFonts[(int)FontEnum.GunPlay_Small] = SafeLoad<BitmapFont>("Fonts/GunPlay22");
+            bitmapFonts[(int)FontEnum.GunPlay_Big] = SafeLoad<BitmapFont>("Fonts/GunPlay32");
+            bitmapFonts[(int)FontEnum.GunPlay_Huge] = SafeLoad<BitmapFont>("Fonts/GunPlay72");
+            bitmapFonts[(int)FontEnum.Eurostile_Small] = SafeLoad<BitmapFont>("Fonts/Eurostile14");
+            bitmapFonts[(int)FontEnum.Eurostile_Medium] = SafeLoad<BitmapFont>("Fonts/Eurostile22");
+            bitmapFonts[(int)FontEnum.Eurostile_Big] = SafeLoad<BitmapFont>("Fonts/Eurostile33");
+            soundInstancers = new SoundInstancer[(int)SoundEnum.NUM];
             soundInstancers[(int)SoundEnum.MultiChoice_ChangeValue_Small] =
                 new SoundInstancer(SafeLoad<SoundEffect>("Sound/Interface/MultiChoice_ChangeValue_Small"));
             soundInstancers[(int)SoundEnum.MultiChoice_ChangeValue_Small2] =
@@ -1084,20 +1083,20 @@ Profiler.ToString(), TunableManager.ToString());
                 new SoundInstancer(SafeLoad<SoundEffect>("Sound/Interface/MultiChoice_ChangeValue_Big"));
             soundInstancers[(int)SoundEnum.Menu_ChangeFocus] =
                 new SoundInstancer(SafeLoad<SoundEffect>("Sound/Interface/Menu_ChangeFocus"));
-            soundInstancers[(int)SoundEnum.Voice_CheckPoint_A] =
+            soundInstancers[(int)SoundEnum.Voice_CheckPoint] =
                 new SoundInstancer(SafeLoad<SoundEffect>("Sound/Voice/CheckPoint ! A"));
 
-            shadowMaps = new ShadowMap[(int)ShadowMapEnum.Num];
+            shadowMaps = new ShadowMap[(int)ShadowMapEnum.NUM];
             int trackShadowMapSize = 4096;
             int bikeShadowMapSize = 1024;
             shadowMaps[(int)ShadowMapEnum.MainTrack] = new ShadowMap(GraphicsDevice, trackShadowMapSize);
-            shadowMaps[(int)ShadowMapEnum.Bike1] = new ShadowMap(GraphicsDevice, bikeShadowMapSize);
-            shadowMaps[(int)ShadowMapEnum.Bike2] = new ShadowMap(GraphicsDevice, bikeShadowMapSize);
+            shadowMaps[(int)ShadowMapEnum.Perimeter] = new ShadowMap(GraphicsDevice, bikeShadowMapSize);
+            shadowMaps[(int)ShadowMapEnum.DynamicObjects] = new ShadowMap(GraphicsDevice, bikeShadowMapSize);
             bakeShadowRenderTargets = new RenderTarget2D[(int)ShadowMapEnum.NUMSTATIC];
             bakeShadowRenderTargets[(int)ShadowMapEnum.MainTrack] = new RenderTarget2D(
                 graphicsDevice,
                 trackShadowMapSize, trackShadowMapSize, false, SurfaceFormat.Color, DepthFormat.None);
-            bakeShadowRenderTargets[(int)ShadowMapEnum.Bike1] = new RenderTarget2D(
+            bakeShadowRenderTargets[(int)ShadowMapEnum.Perimeter] = new RenderTarget2D(
                 graphicsDevice,
                 bikeShadowMapSize, bikeShadowMapSize, false, SurfaceFormat.Color, DepthFormat.None);
             if (currentScene != null)

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 namespace GalteZo
 {
     using System.Collections.Generic;
-    using GalteZo.SkinnedModel;
+    using global::GalteZo.SkinnedModel;
 
     public class Handle : Movable
     {

@@ -411,6 +411,11 @@ namespace GalteZo.SkinnedModel
             RenderDynamicShadow = 1 << 14,
             ReceiveDynamicShadow = 1 << 15,
             ReceiveStaticShadow = 1 << 16,
+            AxisAligned = 1 << 2,
+            Skinned = 1 << 8,
+            Physics = 1 << 10,
+            CastShadows = RenderDynamicShadow,
+            ReceiveShadows = ReceiveDynamicShadow | ReceiveStaticShadow,
         };
 
         public void SetFlags(Flags flags)

@@ -71,7 +71,7 @@ namespace GalteZo
 			}
 		}
 
-		internal void CreateGeoms(GalteZo.SkinnedModel.Mesh mesh)
+		internal void CreateGeoms(global::GalteZo.SkinnedModel.Mesh mesh)
 		{
 			mesh.CreateGeoms(space,threadVariables);
 		}
@@ -105,6 +105,10 @@ namespace GalteZo
 				physicsTime++;
 				
 				contactGroup.EmptyContacts();
+				foreach (Body body in world.bodies)
+					foreach (Geom geom in body.geoms)
+						if (geom.Data is global::GalteZo.SkinnedModel.Frame frame)
+							frame.JustCollidedWithStaticEnvironment = frame.JustCollidedWithDynamicEnvironment = false;
 				Profiler.Start(physicsSceneId, "    Collide");
 				space.Collide(this,nearCallBackAction);
 				Profiler.Stop(physicsSceneId, "    Collide");
@@ -140,11 +144,11 @@ namespace GalteZo
 			if (b1 != null &&  b2 != null && Joint.AreConnectedExcluding(b1, b2, Joint.Type.Contact))
 				return;
 
-			if (o1.Data is GalteZo.SkinnedModel.Frame && !((GalteZo.SkinnedModel.Frame)o1.Data).collidesWithDynamicObjects)
+			if (o1.Data is global::GalteZo.SkinnedModel.Frame && !((global::GalteZo.SkinnedModel.Frame)o1.Data).collidesWithDynamicObjects)
 				if (b2 != null)
 					return;
 
-			if (o2.Data is GalteZo.SkinnedModel.Frame && !((GalteZo.SkinnedModel.Frame)o2.Data).collidesWithDynamicObjects)
+			if (o2.Data is global::GalteZo.SkinnedModel.Frame && !((global::GalteZo.SkinnedModel.Frame)o2.Data).collidesWithDynamicObjects)
 				if (b1 != null)
 					return;
 
@@ -159,21 +163,21 @@ namespace GalteZo
 			if (terrain == null)
 				terrain = o2 as TriMesh;
 
-			GalteZo.SkinnedModel.Frame terrainFrame = null;
+			global::GalteZo.SkinnedModel.Frame terrainFrame = null;
 			if (num > 0)
 			{
-				if (o1.Data is GalteZo.SkinnedModel.Frame && o1.Body != null &&
-				    o2.Data is GalteZo.SkinnedModel.Frame && o2.Body != null)
+				if (o1.Data is global::GalteZo.SkinnedModel.Frame && o1.Body != null &&
+				    o2.Data is global::GalteZo.SkinnedModel.Frame && o2.Body != null)
 				{
-					((GalteZo.SkinnedModel.Frame)o1.Data).JustCollidedWithDynamicEnvironment = true;
-					((GalteZo.SkinnedModel.Frame)o2.Data).JustCollidedWithDynamicEnvironment = true;
+					((global::GalteZo.SkinnedModel.Frame)o1.Data).JustCollidedWithDynamicEnvironment = true;
+					((global::GalteZo.SkinnedModel.Frame)o2.Data).JustCollidedWithDynamicEnvironment = true;
 				}
 				else
 				{
-					if (o1.Data is GalteZo.SkinnedModel.Frame && o2.Body == null)
-						terrainFrame = (GalteZo.SkinnedModel.Frame)o1.Data;
-					if (o2.Data is GalteZo.SkinnedModel.Frame && o1.Body == null)
-						terrainFrame = (GalteZo.SkinnedModel.Frame)o2.Data;
+					if (o1.Data is global::GalteZo.SkinnedModel.Frame && o2.Body == null)
+						terrainFrame = (global::GalteZo.SkinnedModel.Frame)o1.Data;
+					if (o2.Data is global::GalteZo.SkinnedModel.Frame && o1.Body == null)
+						terrainFrame = (global::GalteZo.SkinnedModel.Frame)o2.Data;
 					if (terrainFrame != null)
 					{
 						terrainFrame.JustCollidedWithStaticEnvironment = true;
@@ -201,7 +205,7 @@ namespace GalteZo
 					vertical.Normalize();
 					contact.contactGeom.info.fdir1 = vertical;
 					contact.contactGeom.info.surface.motion1 = 0;
-					contact.contactGeom.info.surface.mu = ((GalteZo.SkinnedModel.Frame)cone.Data).friction;
+					contact.contactGeom.info.surface.mu = ((global::GalteZo.SkinnedModel.Frame)cone.Data).friction;
 					contact.contactGeom.info.surface.soft_cfm = SoftContactCFM;
 					contact.contactGeom.info.surface.soft_erp = SoftContactERP;
 				}

@@ -20,7 +20,8 @@ namespace GalteZo {
     public enum RenderType2 {
         Plain,
         WireFrame,
-        Physics
+        Physics,
+        Terrain
     };
 
     public enum ShadowMapEnum {
@@ -29,7 +30,9 @@ namespace GalteZo {
         Perimeter = 1,
         NUMSTATIC = 2,
         DynamicObjects = 2,
-        NUM = 3
+        NUM = 3,
+        SM_DYNAMIC = UNKNOWN,
+        SM_STATIC = MainTrack
     };
 
     struct ParticleVertex {

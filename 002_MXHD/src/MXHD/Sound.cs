@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework;
-using GalteZo.NeuralNetworks;
 namespace GalteZo
 {
     public enum SoundEnum {
@@ -10,5 +9,20 @@ namespace GalteZo
         Menu_ChangeFocus,
         Voice_CheckPoint,
         NUM
+    }
+}
+
+namespace GalteZo
+{
+    // A playing copy of a Sound: the engine feeds its PCM buffer from position on.
+    class SoundInstance
+    {
+        internal int position;
+        internal byte[] Buffer;
+
+        internal SoundInstance(Sound sound)
+        {
+            Buffer = sound.buffer;
+        }
     }
 }

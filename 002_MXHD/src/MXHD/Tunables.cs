@@ -59,6 +59,10 @@ namespace GalteZo
             return new Tunable4(name, tunable[0], tunable[1], tunable[2], tunable[3]);
         }
 
+        internal static Tunable Add(string name, float value)
+        {
+            return Add(name, value, false);
+        }
         internal static Tunable Add(string name, float value, bool enabled)
         {
             return Add(name, value, float.MinValue, float.MaxValue, enabled);

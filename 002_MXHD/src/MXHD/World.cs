@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using MDE;
 using GalteZo.SkinnedModel;
 
 namespace GalteZo {

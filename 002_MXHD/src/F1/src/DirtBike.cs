@@ -352,12 +352,12 @@ namespace GalteZo
             // Set alpha values.
             A = (byte)(a * 255);
             colorT1A = new Color(colorT1A.R, colorT1A.G, colorT1A.B, A);
-            colorT10 = new Color(colorT1A.R, colorT1A.G, colorT1A.B, 0);
+            colorT10 = new Color(colorT1A.R, colorT1A.G, colorT1A.B, (byte)0);
             colorT2A = new Color(colorT2A.R, colorT2A.G, colorT2A.B, A);
-            colorT20 = new Color(colorT2A.R, colorT2A.G, colorT2A.B, 0);
-            colorH1A = new Color(0, 0, 0, A);
+            colorT20 = new Color(colorT2A.R, colorT2A.G, colorT2A.B, (byte)0);
+            colorH1A = new Color((byte)0, (byte)0, (byte)0, A);
             colorH10 = new Color(0, 0, 0, 0);
-            colorOT = new Color(colorOT.R, colorOT.G, colorOT.B, 0);
+            colorOT = new Color(colorOT.R, colorOT.G, colorOT.B, (byte)0);
         }
 
         internal void SetRenderType2(RenderType2 renderType2)

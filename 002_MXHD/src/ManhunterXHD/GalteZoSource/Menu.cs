@@ -9,6 +9,7 @@ namespace GalteZo
 {
     public abstract class Menu : Scene
     {
+        internal const int RenderWindowWidth = 1280;
         internal Label title;
 
         internal List<Button> buttons = new List<Button>();

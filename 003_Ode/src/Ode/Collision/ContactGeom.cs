@@ -24,13 +24,25 @@ namespace Ode
     /// Auto-growing pool of ContactGeom objects; indexer must allocate on demand.
     public class ContactGeomList
     {
-        public ContactGeomList(int initialCapacity) => throw null;
-        public ContactGeom this[int i] { get => throw null; }
-        public int Count => throw null;
+        readonly List<ContactGeom> list;
+
+        public ContactGeomList(int initialCapacity) {
+            list = new List<ContactGeom>(initialCapacity);
+        }
+
+        public ContactGeom this[int i] {
+            get {
+                while (list.Count <= i)
+                    list.Add(new ContactGeom());
+                return list[i];
+            }
+        }
+
+        public int Count => list.Count;
     }
 
     public class RayContactGeomComparer : IComparer<ContactGeom>
     {
-        public int Compare(ContactGeom a, ContactGeom b) => throw null;     // by depth (distance along ray)
+        public int Compare(ContactGeom a, ContactGeom b) => a.depth.CompareTo(b.depth);     // by depth (distance along ray)
     }
 }

@@ -10,6 +10,7 @@ namespace Ode.Joints
         public dVector3 J1l, J1a, J2l, J2a;
         public float c, cfm, lo, hi;
         public int findex;
-        public static float fps;        // 1/stepsize, set by World.QuickStep before getInfo2 calls
+        [ThreadStatic]
+        public static float fps;        // 1/stepsize, set by World.QuickStep before getInfo2 calls (per thread: worlds step in parallel)
     }
 }

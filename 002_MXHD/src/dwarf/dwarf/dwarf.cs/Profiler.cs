@@ -107,6 +107,7 @@ namespace GalteZo
 
     static class Profiler
     {
+        internal enum ID { ID_DRAW_TERRAIN = 0 }
 
         internal static volatile List<ProfiledSection> profiledSections = new List<ProfiledSection>();
 
