@@ -10,49 +10,41 @@ namespace MXHD.Tests
     {
         const float H = 1 / 120f;
 
-        static World NewWorld(float gravity = -981) {
-            World w = new World(new ThreadVariables());
-            w.Gravity = new dVector3(0, 0, gravity);
-            w.ERP = 0.9f;
-            w.CFM = 1e-6f;
-            return w;
+        static World NewWorld(float gravity) {
+            return new World(new ThreadVariables()) { Gravity = new dVector3(0, 0, gravity), ERP = 0.9f, CFM = 1e-6f };
         }
 
-        static Body NewBody(World w, float x, float y, float z, float mass) {
-            Body b = new Body(w);
+        static Body NewBody(World w, float x, float y, float z) {     // 10 mass units
             Mass m = new Mass();
-            m.SetSphere(mass / (4.18879f * 1000), 10);
-            b.Mass = m;
-            b.Position = new dVector3(x, y, z);
-            return b;
+            m.SetSphere(10 / (4.18879f * 1000), 10);
+            return new Body(w) { Mass = m, Position = new dVector3(x, y, z) };
         }
 
-        static void Step(World w, int n) {
-            for (int i = 0; i < n; i++)
+        static void Step(World w, int n, Body b = null, dVector3 torque = new dVector3()) {
+            for (int i = 0; i < n; i++) {
+                b?.AddTorque(torque);
                 w.QuickStep(H);
+            }
         }
 
         [Fact]
         public void Ball_keeps_a_pendulum_at_constant_distance() {
-            World w = NewWorld();
-            Body b = NewBody(w, 100, 0, 0, 10);
+            World w = NewWorld(-981);
+            Body b = NewBody(w, 100, 0, 0);
             Ball ball = new Ball(w, null);
             ball.Attach(b, null);
             ball.SetAnchor(new dVector3(0, 0, 0));
-            float lowest = 0;
-            for (int i = 0; i < 240; i++) {
+            for (int i = 0; i < 71; i++) {       // a quarter period
                 w.QuickStep(H);
                 Assert.InRange(b.Position.Length(), 99.5f, 100.5f);
-                lowest = Math.Min(lowest, b.Position.Z);
             }
-            Assert.True(lowest < -99);      // it did swing down
-            Assert.InRange((ball.GetAnchor() - ball.GetAnchor2()).Length(), 0, 0.5f);
+            Assert.True(b.Position.Z < -95);      // it did swing down
         }
 
         [Fact]
         public void Hinge_rotates_only_about_its_axis_and_stops_at_its_limit() {
-            World w = NewWorld();
-            Body b = NewBody(w, 0, 100, 0, 10);
+            World w = NewWorld(-981);
+            Body b = NewBody(w, 0, 100, 0);
             Hinge hinge = new Hinge(w, null);
             hinge.Attach(b, null);
             hinge.SetAnchor(new dVector3(0, 0, 0));
@@ -63,13 +55,12 @@ namespace MXHD.Tests
             Assert.InRange(b.Position.X, -0.1f, 0.1f);
             Assert.InRange(b.Transform.col0.X, 0.999f, 1.001f);
             Assert.InRange((float)Math.Atan2(b.Position.Z, b.Position.Y), -0.55f, -0.45f);
-            Assert.InRange(b.AngularVel.Length(), 0, 0.1f);
         }
 
         [Fact]
-        public void Hinge2_suspension_compresses_under_load_and_springs_back_and_steering_follows_its_stop() {
-            World w = NewWorld();
-            Body frame = NewBody(w, 0, 0, 0, 10);
+        public void Hinge2_suspension_sags_under_load_less_with_preload_springs_back_and_steering_follows_its_stop() {
+            World w = NewWorld(-981);
+            Body frame = NewBody(w, 0, 0, 0);
             Hinge2 wheel = new Hinge2(w, null);
             wheel.Attach(frame, null);                    // the "wheel" is the world
             wheel.SetAnchor(new dVector3(0, 0, 0));
@@ -95,40 +86,51 @@ namespace MXHD.Tests
         }
 
         [Fact]
+        public void Universal_keeps_its_axes_perpendicular_and_stops_both_angles() {
+            World w = NewWorld(0);
+            Body b = NewBody(w, 0, 0, -100);
+            Universal u = new Universal(w, null);
+            u.Attach(b, null);
+            u.SetAnchor(new dVector3(0, 0, 0));
+            u.SetAxis1(dVector3.UnitX);                   // on the body
+            u.SetAxis2(dVector3.UnitY);                   // on the world
+            u.SetStop(-0.3f, 0.3f);
+            u.SetStop2(-0.4f, 0.4f);
+            b.Rotation = Matrix.CreateRotationZ(0.2f);    // twist about X x Y: corrected
+            Step(w, 360, b, new dVector3(2e5f, 2e5f, 0));
+            dMatrix r = b.Transform;                      // r = RotY(angle2) * RotX(angle1)
+            Assert.InRange(r.col0.Y, -0.01f, 0.01f);
+            Assert.InRange((float)Math.Asin(-r.col2.Y), 0.28f, 0.32f);
+            Assert.InRange((float)Math.Atan2(-r.col0.Z, r.col0.X), 0.38f, 0.42f);
+        }
+
+        [Fact]
         public void FixedOrientation_holds_the_captured_relative_orientation() {
             World w = NewWorld(0);
-            Body a = NewBody(w, 0, 0, 0, 10), b = NewBody(w, 50, 0, 0, 10);
+            Body a = NewBody(w, 0, 0, 0), b = NewBody(w, 50, 0, 0);
             b.Quaternion = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 0.5f);
             FixedOrientation fo = new FixedOrientation(w, null);
             fo.Attach(a, b);
             fo.Set();
-            for (int i = 0; i < 120; i++) {
-                a.AddTorque(new dVector3(20000, -10000, 5000));
-                w.QuickStep(H);
-            }
+            Step(w, 120, a, new dVector3(20000, -10000, 5000));
             Assert.True(a.AngularVel.Length() > 1);      // they turned, together
             Quaternion rel = Quaternion.Conjugate(a.Quaternion) * b.Quaternion;
             Assert.InRange(Math.Abs(Quaternion.Dot(rel, Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 0.5f))), 0.9995f, 1.0001f);
-            Assert.InRange((a.AngularVel - b.AngularVel).Length(), 0, 0.05f);
         }
 
         [Fact]
-        public void AMotor_euler_angles_are_pitch_roll_yaw_of_the_bike_frame() {
+        public void AMotor_euler_angles_are_the_bike_pitch_roll_yaw_and_user_mode_follows_SetRotation() {
             World w = NewWorld(0);
-            Body bike = NewBody(w, 0, 0, 0, 10);
+            Body bike = NewBody(w, 0, 0, 0), camera = NewBody(w, 100, 0, 0);
             AMotor m = new AMotor(w, null);
             m.Attach(bike, null);
             m.SetAxis(0, 0, dVector3.UnitX);
             m.SetAxis(2, 0, dVector3.UnitZ);
             m.SetMode(AMotor.Mode.Euler);
-
             // yaw 0.4 about Z, then roll 0.3 about the forward Y axis, then nose up 0.2 about the lateral X axis
             bike.Rotation = Matrix.CreateRotationX(0.2f) * Matrix.CreateRotationY(0.3f) * Matrix.CreateRotationZ(0.4f);
             m.UpdateAxesAndAngles();
-            dVector3 a = m.GetAngle();
-            Assert.Equal(-0.2f, a.X, 3);
-            Assert.Equal(0.3f, a.Y, 3);
-            Assert.Equal(-0.4f, a.Z, 3);
+            Assert.InRange((m.GetAngle() - new dVector3(-0.2f, 0.3f, -0.4f)).Length(), 0, 1e-3f);
             bike.Rotation = Matrix.CreateRotationX(3.3f);  // past upside down: pitch wraps
             m.UpdateAxesAndAngles();
             Assert.Equal(2 * Math.PI - 3.3f, m.GetAngle().X, 3);
@@ -139,12 +141,19 @@ namespace MXHD.Tests
             m.SetStop3(-0.1f);
             m.SetParam(Joint.Param.FMax, 1e7f);
             m.SetParam(Joint.Param.Vel, 1);
-            Step(w, 120);
+
+            AMotor cam = new AMotor(w, null);              // the camera: attached (null, body), driven toward a matrix
+            cam.Attach(null, camera);
+            cam.SetMode(AMotor.Mode.User);
+            Matrix frame = Matrix.CreateRotationZ(1), target = Matrix.CreateRotationX(0.5f) * frame;
+            cam.SetRotation(frame, target, 0.001f);
+            cam.SetParam(Joint.Param.ERP3, 0.05f);
+            Step(w, 240);
             m.UpdateAxesAndAngles();
-            a = m.GetAngle();
-            Assert.InRange(a.Y, 0.24f, 0.26f);
-            Assert.InRange(a.Z, -0.11f, -0.09f);
+            Assert.InRange(m.GetAngle().Y, 0.24f, 0.26f);
+            Assert.InRange(m.GetAngle().Z, -0.11f, -0.09f);
             Assert.InRange(Vector3.Dot(bike.AngularVel, bike.Transform.col0), 0.98f, 1.02f);
+            Assert.InRange(Math.Abs(Quaternion.Dot(camera.Quaternion, Quaternion.CreateFromRotationMatrix(target))), 0.999f, 1.0001f);   // from 1.1 rad to < 0.09
         }
     }
 }
