@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
+using SFAABB = Ode.Geom.SFAABB;
 #endregion
 namespace Ode
 {
@@ -226,12 +227,6 @@ namespace Ode
             return num;
         }
         
-        internal struct SFAABB
-        {
-            internal dVector3 Min;
-            internal dVector3 Max;
-        }
-
 
         internal struct VertexInfo
         {
@@ -603,6 +598,7 @@ namespace Ode
             {
                 this.numTriangles = 0;
                 this.firstTriangle = -1;
+                aabb = new SFAABB();
                 aabb.Min = (dVector3)(Center - Extents);
                 aabb.Max = (dVector3)(Center + Extents);
                 this.This = This;
