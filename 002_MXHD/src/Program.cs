@@ -5,6 +5,8 @@ namespace GalteZo
     {
         static void Main()
         {
+            // MonoGame creates graphics resources on the main thread only: update on it too.
+            GalteZoGame.useMultithreading = false;
             using (GalteZoGame game = new GalteZoGame(new GalteZo(new Warning()), 2))
             {
                 game.Run();

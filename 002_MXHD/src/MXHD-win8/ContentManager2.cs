@@ -46,6 +46,12 @@ namespace GalteZo
 			return asset;
 		}
 
+		// The content files are named in lower case; the code spells the names in mixed case.
+		protected override System.IO.Stream OpenStream(string assetName)
+		{
+			return base.OpenStream(assetName.ToLowerInvariant().Replace('\\', '/'));
+		}
+
 		public void Report()
 		{
 		}

@@ -202,7 +202,7 @@ namespace GalteZo
         internal static void Load()
         {
 
-            if (!loaded && File.Exists("settings.txt"))
+            if (!loaded && File.Exists(Path.Combine(AppContext.BaseDirectory, "settings.txt")))
             {
                 Stream stream = TitleContainer.OpenStream("settings.txt");
                 StreamReader file = new StreamReader(stream);

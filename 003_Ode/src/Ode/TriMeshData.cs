@@ -17,7 +17,7 @@ namespace Ode
         internal Triangle[] t;
         internal List<Edge> e = new List<Edge>();
         Dictionary<int, int> d = new Dictionary<int, int>();
-        internal int time;
+        internal int time = 1;      // not 0: Edge.time and VertexInfo.at/ac start at 0, which means "done this pass"
         internal dVector3[] v;
         internal VertexInfo[] vInfo;
         internal List<Vector3> tempEdgeNormal = new List<Vector3>();
