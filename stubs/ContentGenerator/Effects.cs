@@ -92,9 +92,10 @@ namespace ContentGenerator
             // Row r of the result is row N-1-r of the heights: row y of the array read back is then world y.
             ["flipH"] = PS("TrackTextureHS:pc", "float h = texture2D(TrackTextureHS, vec2(v2.x, 1.0 - v2.y)).r;\n" + Height),
 
-            // Terrain: flat, since its heights are in textures and there is no vertex texture fetch on DesktopGL.
+            // Terrain: flat, since its heights are in textures and there is no vertex texture fetch on DesktopGL. The block's grid is laid transposed (yx):
+            // its triangles, counterclockwise in (x, y), then turn clockwise seen from above, the side the game's culling keeps.
             ["terrain"] = VS("ViewProjection Start Scale NodeLength", "POSITION0",
-                "v1 = vec4((Start.xy + a_POSITION0.xy * Scale.x) * NodeLength.xy, a_POSITION0.z * NodeLength.x, 1.0);\ngl_Position = MUL(v1, ViewProjection);\nv2 = gl_Position;\n"),
+                "v1 = vec4((Start.xy + a_POSITION0.yx * Scale.x) * NodeLength.xy, a_POSITION0.z * NodeLength.x, 1.0);\ngl_Position = MUL(v1, ViewProjection);\nv2 = gl_Position;\n"),
             ["terrainColor"] = PS("mainTexture0:lw mainTexture1:lw TerrainLength",
                 "vec2 uv = v1.xy / TerrainLength.xy;\nbool inside = uv.x >= 0.0 && uv.y >= 0.0 && uv.x < 1.0 && uv.y < 1.0;\n" +
                 "gl_FragColor = vec4(inside ? texture2D(mainTexture0, vec2(uv.x, -uv.y)).rgb : texture2D(mainTexture1, vec2(uv.x, -uv.y)).rgb, 1.0);\n"),

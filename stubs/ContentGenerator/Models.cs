@@ -22,7 +22,8 @@ namespace ContentGenerator
         static readonly string[] readers =
         {
             X + "ModelReader", X + "StringReader", X + "Int32Reader", X + "BooleanReader", X + "Vector3Reader", X + "ColorReader", X + "MatrixReader",
-            X + "TimeSpanReader", X + "VertexBufferReader", X + "VertexDeclarationReader", X + "IndexBufferReader", X + "EffectReader",
+            X + "TimeSpanReader", X + "VertexBufferReader", X + "VertexDeclarationReader", X + "IndexBufferReader", X + "EffectMaterialReader",
+            X + "DictionaryReader`2[[System.String],[System.Object]]", X + "ExternalReferenceReader",
             G + "ModelInfoReader" + Game, X + "ListReader`1[[Microsoft.Xna.Framework.Matrix, MonoGame.Framework]]", X + "ListReader`1[[System.Int32]]",
             X + "ListReader`1[[GalteZo.SkinnedModel.FrameInfo, MXHD]]", G + "FrameInfoReader" + Game,
             G + "AnimationReader" + Game, X + "ListReader`1[[GalteZo.SkinnedModel.BoneAnimation, MXHD]]", G + "BoneAnimationReader" + Game,
@@ -33,21 +34,21 @@ namespace ContentGenerator
         {
             List<Bone> bike = Bike(), rider = Rider();
             foreach (string colour in new[] { "Red", "Yellow", "Blue", "Green", "Orange" })
-                Model(root, "Models/BikesAndBikers/B_" + colour, bike, true, "models/default_0");
-            Model(root, "Models/BikesAndBikers/C_Orange", rider, true, "models/default_0");
-            Model(root, "Models/BikesAndBikers/C_Orange_Bot", rider, true, "models/default_0");
+                Model(root, "Models/BikesAndBikers/B_" + colour, bike, true, "models/default_0", "Models/b_" + colour + "_0");
+            Model(root, "Models/BikesAndBikers/C_Orange", rider, true, "models/default_0", "Models/C_Orange_0");
+            Model(root, "Models/BikesAndBikers/C_Orange_Bot", rider, true, "models/default_0", "Models/C_Orange_0");
 
             foreach (string name in new[] { "pose0", "Left", "Right", "LeftStop", "RightStop", "stand", "barhop", "Barney", "fishwrap", "splitsX", "splits",
                 "lazyboy", "skurfer", "twist", "Doublecancan2", "seatgrab", "superman", "tailgrab", "CliffHanger", "saranwrap", "saranwrap2" })
                 Animation(root, "Models/Animations/" + name, rider);
 
-            Model(root, "models/other/arrow", Box("arrow", 40, 80, 10), false, "models/arrow_0");
-            Model(root, "models/other/pilon", Box("pilon", 30, 30, 50), false, "models/default_0");
-            Model(root, "models/other/barrier", Box("barrier", 200, 20, 100), false, "models/default_0");
-            Model(root, "models/other/plant", Box("plant", 80, 80, 100), false, "models/default_0");
-            Model(root, "models/other/sapin", Box("sapin", 300, 300, 800), false, "models/default_0");
-            Model(root, "models/other/tree2", Box("tree2", 400, 400, 700), false, "models/default_0");
-            Model(root, "models/other/watertower", Box("watertower", 500, 500, 1500), false, "models/default_0");
+            Model(root, "models/other/arrow", Box("arrow", 40, 80, 10), false, "models/arrow_0", "Textures/Arrow");
+            Model(root, "models/other/pilon", Box("pilon", 30, 30, 50), false, "models/default_0", "Textures/wood");
+            Model(root, "models/other/barrier", Box("barrier", 200, 20, 100), false, "models/default_0", "Textures/wood");
+            Model(root, "models/other/plant", Box("plant", 80, 80, 100), false, "models/default_0", "Textures/wood");
+            Model(root, "models/other/sapin", Box("sapin", 300, 300, 800), false, "models/default_0", "Textures/wood");
+            Model(root, "models/other/tree2", Box("tree2", 400, 400, 700), false, "models/default_0", "Textures/wood");
+            Model(root, "models/other/watertower", Box("watertower", 500, 500, 1500), false, "models/default_0", "Textures/wood");
         }
 
         static void Add(List<Bone> bones, string name, string parent, Matrix4x4 absolute, Vector3 center, Vector3 lengths)
@@ -74,8 +75,10 @@ namespace ContentGenerator
         {
             Matrix4x4 rake = Matrix4x4.CreateRotationX(MathF.Atan2(24.5f, 59));
             List<Bone> b = new List<Bone>();
-            Add(b, "Dummy_Moto", null, Matrix4x4.Identity, Vector3.Zero, new Vector3(10));
-            Add(b, "Corps_moto", "Dummy_Moto", At(0, 0, 75), new Vector3(0, -5, 0), new Vector3(25, 90, 50));
+            // the bike's root 10 cm up, where Bike.Transform places it over the ground: the tyres touch the ground, the bike does not drop
+            Add(b, "Dummy_Moto", null, At(0, 0, 10), Vector3.Zero, new Vector3(10));
+            // the main frame's bone looks backward: the game takes its Down for the bike's front (Bike.Forward)
+            Add(b, "Corps_moto", "Dummy_Moto", Matrix4x4.CreateRotationZ(MathF.PI) * At(0, 0, 75), new Vector3(0, 5, 0), new Vector3(25, 90, 50));
             Add(b, "Rear", "Corps_moto", At(0, -45, 80), new Vector3(0, -20, 14), new Vector3(20, 50, 10));
             Add(b, "FourcheAr", "Corps_moto", At(0, -18, 50), new Vector3(0, -27, -3), new Vector3(20, 60, 8));
             Add(b, "RoueAr", "FourcheAr", At(0, -72.5f, 43), Vector3.Zero, new Vector3(20, 86, 86));
@@ -92,7 +95,7 @@ namespace ContentGenerator
         {
             List<Bone> b = new List<Bone>();
             Add(b, "Root", null, Matrix4x4.Identity, Vector3.Zero, new Vector3(10));
-            Add(b, "Dummy_Motard", "Root", Matrix4x4.Identity, Vector3.Zero, new Vector3(10));
+            Add(b, "Dummy_Motard", "Root", At(0, 0, 10), Vector3.Zero, new Vector3(10));
             Add(b, "Abdomen", "Dummy_Motard", At(0, -12, 126), new Vector3(0, 2, 4), new Vector3(30, 22, 22));
             Add(b, "Bassin", "Abdomen", At(0, -16, 118), new Vector3(0, 0, -4), new Vector3(34, 22, 20));
             foreach (string side in new[] { "G", "D" })
@@ -149,8 +152,8 @@ namespace ContentGenerator
             }
         }
 
-        // One mesh (Tag = bone 0) of one part: a box per frame with a shape, skinned to that frame; the effect is embedded.
-        static void Model(string root, string name, List<Bone> bones, bool skinned, string effect)
+        // One mesh (Tag = bone 0) of one part: a box per frame with a shape, skinned to that frame; its material is the effect with the texture.
+        static void Model(string root, string name, List<Bone> bones, bool skinned, string effect, string texture)
         {
             MemoryStream vertices = new MemoryStream();
             BinaryWriter v = new BinaryWriter(vertices);
@@ -227,7 +230,17 @@ namespace ContentGenerator
                 foreach (ushort index in indices)
                     b.Write(index);
             });
-            xnb.Share(X + "EffectReader", b => Program.EffectPayload(b, effect));
+            // The material's effect and texture are other assets, named relative to the model's folder (two below the root).
+            xnb.Share(X + "EffectMaterialReader", b =>
+            {
+                b.Write("../../" + effect);
+                b.Write7BitEncodedInt(Array.IndexOf(readers, X + "DictionaryReader`2[[System.String],[System.Object]]") + 1);
+                b.Write(1);
+                b.Write7BitEncodedInt(Array.IndexOf(readers, X + "StringReader") + 1);
+                b.Write("Texture");
+                b.Write7BitEncodedInt(Array.IndexOf(readers, X + "ExternalReferenceReader") + 1);
+                b.Write("../../" + texture);
+            });
             w.Write((byte)1);
 
             xnb.Obj(G + "ModelInfoReader" + Game);

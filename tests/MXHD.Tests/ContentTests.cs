@@ -45,6 +45,8 @@ namespace MXHD.Tests
 
                         Model bikeModel = content.Load<Model>("Models/BikesAndBikers/B_Red");
                         Assert.IsType<int>(bikeModel.Meshes[0].Tag);
+                        // the parts' materials carry a texture: without one the placeholder shader draws them black
+                        Assert.NotNull(bikeModel.Meshes[0].MeshParts[0].Effect.Parameters["Texture"].GetValueTexture2D());
                         ModelInfo bike = (ModelInfo)bikeModel.Tag, rider = (ModelInfo)content.Load<Model>("Models/BikesAndBikers/C_Orange_Bot").Tag;
                         Assert.Subset(new HashSet<string>(bike.boneMap.Keys), new HashSet<string> { "Corps_moto", "FourcheAr", "AmortisseursAv", "Rear", "GuidonFourche",
                             "Poign_eG", "Poign_eD", "RoueAv", "RoueAr", "Dummy_Moto" });
@@ -68,7 +70,7 @@ namespace MXHD.Tests
                         Animation barhop = (Animation)content.Load<Model>("Models/Animations/barhop").Tag;
                         man.AddAnimation(barhop, 6);
                         Assert.True(barhop.poses.Count >= 2 && barhop.poses[0][0].time == TimeSpan.Zero);
-                        Vector3 head = rider.absoluteTransform[rider.boneMap["Tete"]].Translation;
+                        Vector3 head = (rider.absoluteTransform[rider.boneMap["Tete"]] * Matrix.Invert(rider.absoluteTransform[rider.boneMap["Dummy_Motard"]])).Translation;
                         foreach (Keyframe[] pose in man.GetAnimation(0).poses.Concat(barhop.poses))
                         {
                             Matrix world = Matrix.Identity;

@@ -85,6 +85,40 @@ namespace MXHD.Tests
                     Assert.Equal(x < 4 ? 25f * x + 12.5f * y : 0.4f, hh[x + y * N], 3);
         }
 
+        [Fact]
+        public void A_terrain_cell_wound_as_DirtBike_winds_it_is_seen_from_above_through_the_games_culling()
+        {
+            GraphicsThread.Run(() =>
+            {
+                using Game game = new Game();
+                ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
+                GraphicsDevice gd = game.GraphicsDevice;
+                Texture2D white = new Texture2D(gd, 1, 1);
+                white.SetData(new[] { Color.White });
+                Effect fx = new Effect(gd, Effects.Build("Terrain"));
+                fx.Parameters["ViewProjection"].SetValue(Matrix.CreateLookAt(new Vector3(0.5f, 0.5f, 10), new Vector3(0.5f, 0.5f, 0), Vector3.UnitY) *
+                    Matrix.CreateOrthographicOffCenter(-1, 1, -1, 1, 1, 20));
+                fx.Parameters["NodeLength"].SetValue(Vector2.One);
+                fx.Parameters["TerrainLength"].SetValue(Vector2.One);
+                fx.Parameters["mainTexture0"].SetValue(white);
+                fx.Parameters["mainTexture1"].SetValue(white);
+                RenderTarget2D target = new RenderTarget2D(gd, 4, 4);
+                gd.SetRenderTarget(target);
+                gd.Clear(Color.Black);
+                gd.RasterizerState = RasterizerState.CullCounterClockwise;
+                fx.CurrentTechnique = fx.Techniques["Terrain"];
+                fx.CurrentTechnique.Passes[0].Apply();
+                // DirtBike.CreateBuffers' two triangles of the cell (1, 1) of a grid two vertices wide.
+                VertexPosition[] v = { new VertexPosition(new Vector3(0, 0, 0)), new VertexPosition(new Vector3(1, 0, 0)),
+                    new VertexPosition(new Vector3(0, 1, 0)), new VertexPosition(new Vector3(1, 1, 0)) };
+                gd.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, v, 0, 4, new short[] { 1, 3, 2, 2, 0, 1 }, 0, 2);
+                gd.SetRenderTarget(null);
+                Color[] pixels = new Color[16];
+                target.GetData(pixels);
+                Assert.Equal(Color.White, pixels[5]);
+            });
+        }
+
         static void Draw(GraphicsDevice gd, Effect fx, string technique, float width, Func<float, float, float> z)
         {
             Color color = new Color((byte)0, (byte)0, (byte)0, (byte)255);

@@ -68,9 +68,11 @@ namespace MXHD.Tests
             Assert.Null(b.geoms);
             Matrix boneWorld = local1 * placement;
             Matrix shapeWorld = Matrix.CreateTranslation(0, 5, 0) * boneWorld;
+            Matrix bodyWorld = placement;       // the body: at the shape's centre, with the model's axes
+            bodyWorld.Translation = shapeWorld.Translation;
             AssertNear(boneWorld, a.PhysicsTransform);
             AssertNear(shapeWorld, (Matrix)a.geoms[0].Transform);
-            AssertNear(shapeWorld, (Matrix)a.body.Transform);
+            AssertNear(bodyWorld, (Matrix)a.body.Transform);
             Assert.Equal(0.001f * 10 * 20 * 30, a.body.Mass.mass, 3);
 
             // moving the mesh moves the body
@@ -82,7 +84,7 @@ namespace MXHD.Tests
             Matrix simulated = Matrix.CreateRotationY(0.7f) * Matrix.CreateTranslation(5, 6, 7);
             a.body.Transform = simulated;
             mesh.UpdateState();
-            Matrix renderedA = Matrix.CreateTranslation(0, -5, 0) * simulated;
+            Matrix renderedA = boneWorld * Matrix.Invert(bodyWorld) * simulated;
             AssertNear(renderedA, mesh.GetDrawTransform(1));
             AssertNear(local2 * renderedA, mesh.GetDrawTransform(2));
         }

@@ -150,7 +150,8 @@ namespace GalteZo.SkinnedModel
             selectionGeom.Transform = WorldTransform;
         }
 
-        // The body sits at the centre of the shape, where its mass is.
+        // The body sits at the centre of the shape, where its mass is, with the model's axes: a bone's axes may look elsewhere
+        // (the bike's front is the main frame bone's Down, Bike.Forward, and its body's +Y, where Bike pushes).
         internal void CreateBody(World world)
         {
             if (ShapeType == ShapeType.None)
@@ -158,8 +159,10 @@ namespace GalteZo.SkinnedModel
             body = new Body(world);
             body.Data = this;
             bodyOwner = true;
-            bodyOffset = Matrix.Invert(shapeLocalTransform);
-            body.Transform = ShapeWorldTransform;
+            Matrix shapeWorld = ShapeWorldTransform, axes = parentMesh.Transform;
+            axes.Translation = shapeWorld.Translation;
+            bodyOffset = WorldTransform * Matrix.Invert(axes);
+            body.Transform = axes;
 
             Mass mass = new Mass();
             switch (ShapeType)
@@ -174,6 +177,9 @@ namespace GalteZo.SkinnedModel
                     mass.SetBox(density, lengths);
                     break;
             }
+            Matrix turn = shapeWorld * Matrix.Invert(axes);     // the shape's axes in the body's
+            turn.Translation = Vector3.Zero;
+            mass.I = Matrix.Transpose(turn) * (Matrix)mass.I * turn;
             body.Mass = mass;
 
             if (geoms != null)
@@ -242,7 +248,7 @@ namespace GalteZo.SkinnedModel
             if (body != null)
             {
                 if (bodyOwner)
-                    body.Transform = ShapeWorldTransform;
+                    body.Transform = Matrix.Invert(bodyOffset) * WorldTransform;
             }
             else if (geoms != null)
             {

@@ -28,13 +28,14 @@ namespace GalteZo {
         public bool IsButtonJustPressed(Buttons2 button) { return buttons != null && buttons[(int)button] == ButtonState2.JustPressed; }
     }
 
-    // The pads of the four players; on a PC the keyboard stands for the first pad.
+    // The pads of the four players; on a PC the keyboard stands for the first pad: the arrows are its left stick (steering, balance)
+    // and the numeric keypad its D-pad (tricks, in a race).
     public class GamePad2 {
         static readonly Buttons[] padButtons = { Buttons.A, Buttons.B, Buttons.Back, Buttons.LeftShoulder, Buttons.LeftStick, Buttons.RightShoulder,
             Buttons.RightStick, Buttons.Start, Buttons.X, Buttons.Y, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight, Buttons.DPadUp };
         static readonly Keys[][] buttonKeys = { new[] { Keys.Space }, new[] { Keys.Escape, Keys.Back }, new[] { Keys.Escape }, new[] { Keys.LeftShift },
             new Keys[0], new[] { Keys.RightShift }, new Keys[0], new[] { Keys.Enter }, new[] { Keys.X }, new[] { Keys.Y },
-            new[] { Keys.Down }, new[] { Keys.Left }, new[] { Keys.Right }, new[] { Keys.Up } };
+            new[] { Keys.NumPad2 }, new[] { Keys.NumPad4 }, new[] { Keys.NumPad6 }, new[] { Keys.NumPad8 } };
         GamePadState2[] states = new GamePadState2[4];
 
         public PlayerIndex DefaultPlayerIndex { get; set; }

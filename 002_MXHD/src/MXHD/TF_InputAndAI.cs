@@ -72,13 +72,16 @@ namespace GalteZo {
             small = (int)((seconds - big * 60 - medium) * 100);
         }
         const float PhysicsStep = 1f / 120f;
+        // Springs and dampings are given in thousands (force per cm, per cm/s): the bike's suspension tunables (6, 1) then give the
+        // ERP and CFM its joints are first set up with (0.1, 0.0011), and carry a 64 kg bike with a few cm of sag.
+        const float SpringUnit = 1000f;
         internal static void ComputeERPCFM(out float erp, out float cfm, float spring, float damping) {
             erp = PhysicsStep * spring / (PhysicsStep * spring + damping);
-            cfm = 1f / (PhysicsStep * spring + damping);
+            cfm = 1f / (SpringUnit * (PhysicsStep * spring + damping));
         }
         internal static void ComputeSuspensionDamping(out float spring, out float damping, float erp, float cfm) {
-            spring = erp / (cfm * PhysicsStep);
-            damping = (1f - erp) / cfm;
+            spring = erp / (SpringUnit * cfm * PhysicsStep);
+            damping = (1f - erp) / (SpringUnit * cfm);
         }
         internal static bool TryParseFloat(string text, out float value) {
             return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
@@ -116,13 +119,16 @@ namespace GalteZo {
 
 namespace GalteZo {
     // Parameters of the bots' neural nets; numInputs matches what Bike.GetInputs builds.
+    // They fix the layout of AI/AI_<Track>.NN (2 * numInputs normalizer values, the weights of 1 hidden layer of 10 neurons): change them and the files must be made again.
     static class AIParams {
-        internal static int numInputs, numOutputs = 3, numHiddenLayers, numNeuronsPerHiddenLayer, numIterations;
-        internal static float activationMultiplier, activationResponse, inputMultiplier, maxDeltaHeight;
-        internal static float[] learningRate = new float[2];
-        internal static float[] acceletorMultiplier = new float[1];
-        internal static float[] groundSampleCDist = new float[0];
-        internal static Vector3[] groundSampleAPos = new Vector3[0];
+        internal static int numInputs, numOutputs = 3, numHiddenLayers = 1, numNeuronsPerHiddenLayer = 10, numIterations = 50000;
+        internal static float activationMultiplier = 1.2f, activationResponse = 1, inputMultiplier = 1, maxDeltaHeight = 300;
+        internal static float[] learningRate = { 0.05f, 0.005f };
+        internal static float[] acceletorMultiplier = { 0.1f };
+        // Track centre 5 to 40 m ahead along the way points (cm).
+        internal static float[] groundSampleCDist = { 500, 1000, 2000, 3000, 4000 };
+        // Ground 2.5 to 20 m ahead of the bike (x right, y forward, cm).
+        internal static Vector3[] groundSampleAPos = { new Vector3(0, 250, 0), new Vector3(0, 500, 0), new Vector3(0, 1000, 0), new Vector3(0, 1500, 0), new Vector3(0, 2000, 0) };
 
         internal static void Init() {
             numInputs = 6 + 4 * groundSampleCDist.Length + groundSampleAPos.Length + 2;
@@ -131,13 +137,14 @@ namespace GalteZo {
 
     // Parameters of the evolution of the bots' population.
     static class EvoParams {
-        internal static int numSubAIs;
-        internal static float periodTime, exploiter, explorer, crossoverRate, crossoverAverageRate, mutationRate, maxPerturbation;
+        internal static int numSubAIs = 8;
+        internal static float periodTime = 20, exploiter = 0.2f, explorer = 0.4f, crossoverRate = 0.7f, crossoverAverageRate = 0.2f, mutationRate = 0.1f, maxPerturbation = 0.3f;
     }
 
-    // Rewards given to a bot along the track.
+    // Rewards given to a bot along the track (way points are 1 m apart). None is negative: the roulette selection of GalteZo.Explore needs a fitness total
+    // of at least 0, and a crash or a respawn already costs the way points not passed meanwhile.
     static class RewardParams {
-        internal static float passWayPoint, passGatePoint, missWayPoint, crash, respawn;
-        internal static float[] wayPointWidthRatio = new float[2];
+        internal static float passWayPoint = 1, passGatePoint = 2, missWayPoint = 0, crash = 0, respawn = 0;
+        internal static float[] wayPointWidthRatio = { 0.5f, 1 };
     }
 }

@@ -89,7 +89,12 @@ namespace Ode.Joints {
             J[info+2].c-=limot1.suspension_preload*limot1.suspension_cfm;
             Universal.setPerpendicularRow(this, ref J[info+3], ref ax1, ref ax2, erp, cfm);
             int row = 4;
-            row+=limot1.addLimot(this, J, info, row, ref ax1, true);
+            if(limot1.addLimot(this, J, info, row, ref ax1, true)==1) {
+                // the wheel's spin about ax2 does not steer: body 2's part leaves ax2 out (with ax1 not quite square to the axle,
+                // a fast spin would otherwise read as steering and hold the wheel off its stop)
+                J[info+row].J2a=-(ax1-OdeMath.dDOT(ref ax1, ref ax2)*ax2);
+                row++;
+            }
             limot2.limit=0;
             limot2.addLimot(this, J, info, row, ref ax2, true);
         }
