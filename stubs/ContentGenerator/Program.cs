@@ -19,10 +19,11 @@ namespace ContentGenerator
                 Font(root, name, int.Parse(name.Substring(name.TrimEnd("0123456789".ToCharArray()).Length)));
 
             // Menu backgrounds are dark so that the text drawn over them stays readable; everything else is white unless named here.
+            // screen2 is the frame the choose-track, bike and biker menus draw over their 3D view and track pictures: see-through.
             uint dark = 0xFF3C2828, button = 0xFF6E5A5A;
             Dictionary<string, uint> colours = new Dictionary<string, uint>
             {
-                ["screen1"] = dark, ["screen2"] = dark, ["options"] = dark, ["credits"] = dark, ["warning"] = dark, ["drasalor"] = dark,
+                ["screen1"] = dark, ["screen2"] = 0, ["options"] = dark, ["credits"] = dark, ["warning"] = dark, ["drasalor"] = dark,
                 ["bike_background"] = dark, ["loading"] = dark, ["button_small"] = button, ["button_large"] = button, ["button_verysmall"] = button,
                 ["mxhd"] = 0xFF0080FF, ["locked"] = 0xFF0000C0, ["sky"] = 0xFFEBCE87, ["ground"] = 0xFF2D5A8B, ["wood"] = 0xFF136985,
                 ["c_red"] = 0xFF0000FF, ["c_yellow"] = 0xFF00FFFF, ["c_blue"] = 0xFFFF0000, ["c_green"] = 0xFF00FF00, ["c_orange_0"] = 0xFF0080FF,
@@ -53,11 +54,12 @@ namespace ContentGenerator
             foreach (string name in textures)
             {
                 uint colour;
-                colours.TryGetValue(Path.GetFileName(name).ToLowerInvariant(), out colour);
+                if (!colours.TryGetValue(Path.GetFileName(name).ToLowerInvariant(), out colour))
+                    colour = 0xFFFFFFFF;
                 (int X, int Y) size;
                 if (!sizes.TryGetValue(Path.GetFileName(name).ToLowerInvariant(), out size))
                     size = (4, 4);
-                Texture(root, name, size.X, size.Y, Fill(size.X, size.Y, colour != 0 ? colour : 0xFFFFFFFF));
+                Texture(root, name, size.X, size.Y, Fill(size.X, size.Y, colour));
             }
             Cube(root, "Textures/SkyBoxes/Snow", 0xFFEBCE87);
 

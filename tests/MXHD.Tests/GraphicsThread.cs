@@ -1,8 +1,12 @@
 // Runs test code that makes a GraphicsDevice on one thread for the whole run: MonoGame's GL calls must come from the thread that first made one.
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using GalteZo;
+using Microsoft.Xna.Framework.Audio;
 
 namespace MXHD.Tests
 {
@@ -28,11 +32,26 @@ namespace MXHD.Tests
                 {
                     try { test(); }
                     catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); }
-                    finally { done.Set(); }
+                    finally
+                    {
+                        Forget();
+                        done.Set();
+                    }
                 });
                 done.Wait();
             }
             failure?.Throw();
+        }
+
+        // What outlives a test's game and would break the next one: MonoGame's sound, shut down with the game but still marked as
+        // initialized, and the sound streams it still updates; the game's rasterizer states, bound to the device that first used them.
+        static void Forget()
+        {
+            const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
+            FieldInfo soundState = typeof(SoundEffect).GetField("_systemState", hidden);
+            soundState.SetValue(null, Enum.Parse(soundState.FieldType, "NotInitialized"));
+            ((IList)typeof(SoundEffect).Assembly.GetType("Microsoft.Xna.Framework.Audio.DynamicSoundEffectInstanceManager").GetField("_playingInstances", hidden).GetValue(null)).Clear();
+            ((IDictionary)typeof(TF).GetField("rasterizerStates", hidden).GetValue(null)).Clear();
         }
     }
 }

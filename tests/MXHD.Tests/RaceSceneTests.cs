@@ -1,18 +1,46 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using GalteZo;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Ode;
 using Xunit;
 
 namespace MXHD.Tests
 {
-    // RaceScene rules that need no graphics device: ranking, arrival order, boxes shared between physics scenes.
+    // RaceScene rules: ranking, arrival order, boxes shared between physics scenes; then, on the player's practice race on Oasis
+    // built as BikeTests builds it (under Xvfb), the countdown and the results.
     public class RaceSceneTests
     {
         static RaceScene NewRace() {
             return new RaceScene("Oasis", null, 1, 2, 4, Bike.ControlType.Player);
+        }
+
+        static void WithRace(Action<GalteZo.GalteZo, RaceScene> test) {
+            string content = Path.Combine(Path.GetTempPath(), "mxhd-racescene-" + Guid.NewGuid().ToString("N"));
+            ContentGenerator.Program.Main(new[] { content });
+            try {
+                GraphicsThread.Run(() => {
+                    using (Game game = new Game()) {
+                        ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
+                        RaceScene race = new RaceScene("Oasis", null, 1, 1, 1, Bike.ControlType.Player);
+                        GalteZo.GalteZo tf = new GalteZo.GalteZo(race);
+                        tf.userChoice.selectedActivity = Activity.PRACTICE;
+                        tf.GamePad2.Init();
+                        tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions(null, null, null, null, null, null));
+                        tf.LoadContent();
+                        tf.LoadNextScene();
+                        test(tf, race);
+                    }
+                });
+            }
+            finally {
+                Directory.Delete(content, true);
+            }
         }
 
         static Bike FinishedBike(int finalRank) {
@@ -57,6 +85,49 @@ namespace MXHD.Tests
             Assert.Equal(new[] { race.physicsScenes[0].space, race.physicsScenes[2].space }, geoms.Select(g => g.Space));
             Assert.All(geoms, g => Assert.Equal(150f, ((Box)g).side.Y));
             Assert.All(geoms, g => Assert.Null(g.Body));
+        }
+
+        [Fact]
+        public void The_countdown_starts_the_race() {
+            WithRace((tf, race) => {
+                for (int i = 0; i < 174; i++)          // 2.9 s: "3", "2", "1"
+                    race.Update(1f / 60, 0);
+                Assert.False(race.Go);
+                for (int i = 0; i < 12; i++)           // 3.1 s: "GO"
+                    race.Update(1f / 60, 0);
+                Assert.True(race.Go);
+            });
+        }
+
+        [Fact]
+        public void The_results_show_only_the_bikes_that_finished() {
+            WithRace((tf, race) => {
+                Bike finished = tf.bikes[0];
+                finished.NewEvent(Bike.EventType.Finish, 0);
+                for (int i = 0; i < 5 * 60; i++)       // the results come 5 s after the finish
+                    race.Update(1f / 60, 0);
+                Assert.True(finished.DisplayRaceResults);
+                // Two bikes still riding, ranked around the finished one; drawing their (empty) results would fail.
+                race.sortedBikes.Insert(0, (Bike)RuntimeHelpers.GetUninitializedObject(typeof(Bike)));
+                race.sortedBikes.Add((Bike)RuntimeHelpers.GetUninitializedObject(typeof(Bike)));
+
+                GraphicsDevice device = tf.GraphicsDevice;
+                using (RenderTarget2D target = new RenderTarget2D(device, 1280, 720)) {
+                    device.SetRenderTarget(target);
+                    tf.UpdateStates();
+                    device.Clear(Color.Black);
+                    tf.spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
+                    race.DrawB();
+                    tf.spriteBatch.End();
+                    device.SetRenderTarget(null);
+                    Color[] pixels = new Color[1280 * 720];
+                    target.GetData(pixels);
+                    Func<int, int, bool> lit = (y0, y1) => pixels.Skip(y0 * 1280).Take((y1 - y0) * 1280).Any(c => c != Color.Black);
+                    // One line of results, the first under the titles (y 150); nothing down to the local records (y 480).
+                    Assert.True(lit(195, 235));
+                    Assert.False(lit(235, 470));
+                }
+            });
         }
     }
 }

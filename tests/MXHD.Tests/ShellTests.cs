@@ -7,6 +7,7 @@ using Xunit;
 
 namespace MXHD.Tests
 {
+    [Collection("XDG_DATA_HOME")]
     public class ShellTests
     {
         [Fact]
