@@ -20,7 +20,7 @@ namespace MXHD.Tests
             return new RaceScene("Oasis", null, 1, 2, 4, Bike.ControlType.Player);
         }
 
-        static void WithRace(Action<GalteZo.GalteZo, RaceScene> test) {
+        internal static void WithRace(Action<GalteZo.GalteZo, RaceScene> test) {
             string content = Path.Combine(Path.GetTempPath(), "mxhd-racescene-" + Guid.NewGuid().ToString("N"));
             ContentGenerator.Program.Main(new[] { content });
             try {

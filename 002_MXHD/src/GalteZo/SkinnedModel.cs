@@ -413,7 +413,7 @@ namespace GalteZo.SkinnedModel
             ReceiveStaticShadow = 1 << 16,
             AxisAligned = 1 << 2,
             Skinned = 1 << 8,
-            Physics = 1 << 10,
+            Physics = Dynamic,      // a mesh moved by physics is drawn where its bodies are (GalteZo.UpdateStates)
             CastShadows = RenderDynamicShadow,
             ReceiveShadows = ReceiveDynamicShadow | ReceiveStaticShadow,
         };
