@@ -20,16 +20,16 @@ namespace MXHD.Tests
             return new RaceScene("Oasis", null, 1, 2, 4, Bike.ControlType.Player);
         }
 
-        internal static void WithRace(Action<GalteZo.GalteZo, RaceScene> test) {
+        internal static void WithRace(Action<GalteZo.GalteZo, RaceScene> test, Activity activity = Activity.PRACTICE, int bikesPerPhysicsScene = 1, int numBikes = 1) {
             string content = Path.Combine(Path.GetTempPath(), "mxhd-racescene-" + Guid.NewGuid().ToString("N"));
             ContentGenerator.Program.Main(new[] { content });
             try {
                 GraphicsThread.Run(() => {
                     using (Game game = new Game()) {
                         ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
-                        RaceScene race = new RaceScene("Oasis", null, 1, 1, 1, Bike.ControlType.Player);
+                        RaceScene race = new RaceScene("Oasis", null, 1, bikesPerPhysicsScene, numBikes, Bike.ControlType.Player);
                         GalteZo.GalteZo tf = new GalteZo.GalteZo(race);
-                        tf.userChoice.selectedActivity = Activity.PRACTICE;
+                        tf.userChoice.selectedActivity = activity;
                         tf.GamePad2.Init();
                         tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions(null, null, null, null, null, null));
                         tf.LoadContent();

@@ -1,6 +1,7 @@
 // A whole race on Oasis with the real classes (run under Xvfb): the player's bike ridden to the finish by controls fed through the game's
-// replay of recorded controls, a crash and the respawn, and the track editor's pointer on the terrain.
+// replay of recorded controls, the bots riding with the shipped nets, a crash and the respawn, and the track editor's pointer on the terrain.
 using System;
+using System.Linq;
 using GalteZo;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -64,6 +65,23 @@ namespace MXHD.Tests
                 race.Start();
                 Assert.IsType<Title2>(tf.nextScene);
             });
+        }
+
+        [Fact]
+        public void In_a_race_the_three_bots_ride_a_lap_with_the_shipped_nets()
+        {
+            // a race as ChooseBike builds it: the bots read AI/AI_Oasis.NN beside the executable
+            RaceSceneTests.WithRace((tf, race) =>
+            {
+                Bike[] bots = { tf.bikes[1], tf.bikes[2], tf.bikes[3] };
+                Assert.All(bots, bot => Assert.Equal(Bike.ControlType.Bot_UseBest, bot.controlType));
+                for (int i = 0; i < 120 * 60 && bots.Any(bot => bot.gateTimes.Count < 2); i++)
+                {
+                    race.Update(1f / 60, 0);
+                    race.Join();
+                }
+                Assert.All(bots, bot => Assert.True(bot.gateTimes.Count >= 2, "bot at waypoint " + bot.current.wayPointId + " of lap " + bot.gateTimes.Count));
+            }, Activity.Race, 2, 4);
         }
 
         [Fact]
