@@ -2,10 +2,12 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using GalteZo;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 
 namespace MXHD.Tests
@@ -41,6 +43,28 @@ namespace MXHD.Tests
                 done.Wait();
             }
             failure?.Throw();
+        }
+
+        // A test on a real device, with the placeholder content generated into a folder of its own.
+        internal static void RunWithContent(Action<Game, string> test)
+        {
+            string content = Path.Combine(Path.GetTempPath(), "mxhd-content-" + Guid.NewGuid().ToString("N"));
+            ContentGenerator.Program.Main(new[] { content });
+            try
+            {
+                Run(() =>
+                {
+                    using (Game game = new Game())
+                    {
+                        ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
+                        test(game, content);
+                    }
+                });
+            }
+            finally
+            {
+                Directory.Delete(content, true);
+            }
         }
 
         // What outlives a test's game and would break the next one: MonoGame's sound, shut down with the game but still marked as

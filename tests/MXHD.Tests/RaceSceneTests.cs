@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -13,7 +12,7 @@ using Xunit;
 namespace MXHD.Tests
 {
     // RaceScene rules: ranking, arrival order, boxes shared between physics scenes; then, on the player's practice race on Oasis
-    // built as BikeTests builds it (under Xvfb), the countdown and the results.
+    // (under Xvfb), the countdown and the results.
     public class RaceSceneTests
     {
         static RaceScene NewRace() {
@@ -21,26 +20,16 @@ namespace MXHD.Tests
         }
 
         internal static void WithRace(Action<GalteZo.GalteZo, RaceScene> test, Activity activity = Activity.PRACTICE, int bikesPerPhysicsScene = 1, int numBikes = 1) {
-            string content = Path.Combine(Path.GetTempPath(), "mxhd-racescene-" + Guid.NewGuid().ToString("N"));
-            ContentGenerator.Program.Main(new[] { content });
-            try {
-                GraphicsThread.Run(() => {
-                    using (Game game = new Game()) {
-                        ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
-                        RaceScene race = new RaceScene("Oasis", null, 1, bikesPerPhysicsScene, numBikes, Bike.ControlType.Player);
-                        GalteZo.GalteZo tf = new GalteZo.GalteZo(race);
-                        tf.userChoice.selectedActivity = activity;
-                        tf.GamePad2.Init();
-                        tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions(null, null, null, null, null, null));
-                        tf.LoadContent();
-                        tf.LoadNextScene();
-                        test(tf, race);
-                    }
-                });
-            }
-            finally {
-                Directory.Delete(content, true);
-            }
+            GraphicsThread.RunWithContent((game, content) => {
+                RaceScene race = new RaceScene("Oasis", null, 1, bikesPerPhysicsScene, numBikes, Bike.ControlType.Player);
+                GalteZo.GalteZo tf = new GalteZo.GalteZo(race);
+                tf.userChoice.selectedActivity = activity;
+                tf.GamePad2.Init();
+                tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions(null, null, null, null, null, null));
+                tf.LoadContent();
+                tf.LoadNextScene();
+                test(tf, race);
+            });
         }
 
         static Bike FinishedBike(int finalRank) {

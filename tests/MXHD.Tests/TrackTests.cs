@@ -13,25 +13,12 @@ namespace MXHD.Tests
         // A GalteZo on a real device with the placeholder content, as a DirtBike needs (run under Xvfb).
         static void WithGalteZo(Action<GalteZo.GalteZo> test)
         {
-            string content = Path.Combine(Path.GetTempPath(), "mxhd-tracks-" + Guid.NewGuid().ToString("N"));
-            ContentGenerator.Program.Main(new[] { content });
-            try
+            GraphicsThread.RunWithContent((game, content) =>
             {
-                GraphicsThread.Run(() =>
-                {
-                    using (Game game = new Game())
-                    {
-                        ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
-                        GalteZo.GalteZo tf = new GalteZo.GalteZo();
-                        tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions());
-                        test(tf);
-                    }
-                });
-            }
-            finally
-            {
-                Directory.Delete(content, true);
-            }
+                GalteZo.GalteZo tf = new GalteZo.GalteZo();
+                tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions());
+                test(tf);
+            });
         }
 
         [Fact]
