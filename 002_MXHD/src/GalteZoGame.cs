@@ -302,8 +302,8 @@ namespace GalteZo
                     if (started)
                     {
                         updateCallBack(updateCallBackData, threadParameters.threadId, updateThreads.Count);
-                        finished = true;
                         started = false;
+                        finished = true;
                         if (!loop) 
                         {
                             break;

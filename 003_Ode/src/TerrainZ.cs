@@ -486,6 +486,7 @@ namespace Ode {
             dVector3 pos = ray.Pos;
             dVector3 src = ray.Pos;
             float stepsize = Math.Min(terrain.nodeLength, ray.length);
+            dir *= stepsize;
             float fromlength = ray.length;
             float sofar = 0;
             src += dir;

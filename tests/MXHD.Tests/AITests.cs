@@ -1,4 +1,4 @@
-// The bots' AI: the EVO population file, and the GenerateAiFromTrainingSet chain (min/max, normalisation, back-propagation per SubAI).
+// The bots' AI: the EVO population file (a missing one is refused), the training set's sample size, and the GenerateAiFromTrainingSet chain (min/max, normalisation, back-propagation per SubAI).
 using System;
 using System.IO;
 using System.Linq;
@@ -38,6 +38,15 @@ namespace MXHD.Tests
             {
                 File.Delete(file);
             }
+            Assert.False(new GalteZo.GalteZo().Serialize(file, false));
+        }
+
+        [Fact]
+        public void A_recorded_sample_takes_the_size_that_training_sets_are_counted_in()
+        {
+            MemoryStream stream = new MemoryStream();
+            new Sample().Write(new BinaryWriter(stream));
+            Assert.Equal(Sample.SizeInFile, stream.Length);
         }
 
         // Controls recorded with inputs like Bike.GetInputs builds: the rider steers toward the track centre 10 m ahead (inputs 10, 11)

@@ -1,4 +1,5 @@
-// Frame physics: a bone's geom and body follow the bone, the render follows the body, merged bones share one body.
+// Frame physics: a bone's geom and body follow the bone, the render follows the body, merged bones share one body; a reference mesh and
+// its instances; an animation's poses built from its keyframes.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GalteZo.SkinnedModel;
@@ -131,6 +132,39 @@ namespace MXHD.Tests
             a.body.Transform = (Matrix)a.body.Transform * move;
             AssertNear(bWorld * move, (Matrix)b.geoms[0].Transform);
             AssertNear(bWorld * move, b.PhysicsTransform);
+        }
+
+        [Fact]
+        public void DestroyingAReferenceMeshDestroysEachOfItsInstances()
+        {
+            Mesh reference = CreateMesh(Matrix.Identity, Matrix.Identity, Vector3.Zero, new Vector3(10, 10, 10));
+            reference.tf = new GalteZo.GalteZo();
+            for (int i = 0; i < 3; i++)
+            {
+                var instance = (Mesh)RuntimeHelpers.GetUninitializedObject(typeof(Mesh));
+                instance.tf = reference.tf;
+                instance.instances = new List<Mesh>();
+                instance.referenceMesh = reference;
+                reference.instances.Add(instance);
+            }
+
+            reference.Destroy();
+
+            Assert.Empty(reference.instances);
+        }
+
+        [Fact]
+        public void AnAnimationOfOnePoseKeepsTheBindPoseOfTheBonesItLeaves()
+        {
+            Mesh mesh = CreateMesh(Matrix.CreateTranslation(0, 0, 100), Matrix.CreateTranslation(0, 40, 0), Vector3.Zero, new Vector3(10, 10, 10));
+            mesh.animations = new Dictionary<int, Animation>();
+            Matrix raised = Matrix.CreateTranslation(0, 0, 120);
+            var keyframes = new List<Keyframe> { new Keyframe(0, System.TimeSpan.Zero, raised) };
+
+            mesh.AddAnimation(new Animation(new List<BoneAnimation> { new BoneAnimation("a", keyframes) }, System.TimeSpan.FromSeconds(1)) { trick = false }, 0);
+
+            Keyframe[] pose = Assert.Single(mesh.GetAnimation(0).poses);
+            AssertNear(Matrix.CreateTranslation(0, 40, 0), pose[2].transform);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using GalteZo;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -55,6 +57,32 @@ namespace MXHD.Tests
             Assert.Equal(new Color(10, 20, 30, 40), TF.ReadColor(reader));
             Assert.Equal(matrix, TF.ReadMatrix(reader));
             Assert.Equal(stream.Length, stream.Position);
+        }
+
+        // In Sound options the left arrow turns the interface volume down; A (Space) keeps it, B (Escape) puts it back.
+        [Fact]
+        public void SoundOptionsKeepTheVolumesConfirmedWithAAndRestoreThemWithB()
+        {
+            GraphicsThread.RunWithContent((game, content) =>
+            {
+                var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                foreach (Keys confirm in new[] { Keys.Space, Keys.Escape })
+                {
+                    GalteZo.GalteZo tf = new GalteZo.GalteZo(new SoundOptions());
+                    tf.GamePad2.Init();
+                    tf.Initialize(game.GraphicsDevice, new ContentManager2(game.Services) { RootDirectory = content }, new Actions(null, null, null, null, null, null));
+                    tf.LoadContent();
+                    tf.LoadNextScene();
+                    foreach (Keys key in new[] { Keys.Left, confirm })
+                    {
+                        keys.Add(key);
+                        tf.UpdateControls(1f / 60);
+                        keys.Remove(key);
+                        tf.UpdateControls(1f / 60);
+                    }
+                    Assert.Equal(confirm == Keys.Space ? 9 : 10, tf.userChoice.volumeInterface);
+                }
+            });
         }
 
         [Fact]

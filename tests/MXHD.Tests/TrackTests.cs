@@ -1,4 +1,5 @@
-// The race tracks: the .tra format read back as written, and the shipped tracks load into closed loops whose heightfield has their bumps.
+// The race tracks: the .tra format read back as written, the shipped tracks load into closed loops whose heightfield has their bumps, and
+// the editor's calls on handles and way points.
 using System;
 using System.IO;
 using System.Linq;
@@ -89,6 +90,33 @@ namespace MXHD.Tests
                     Assert.InRange(heights.Max(), 150, 300);
                     Assert.InRange(heights.Min(), -20, 20);
                 }
+            });
+        }
+
+        [Fact]
+        public void An_edit_reaches_each_selected_segment_of_its_type_and_way_points_keep_the_segments_alphas()
+        {
+            WithGalteZo(tf =>
+            {
+                DirtBike track = new DirtBike(tf, null);
+                for (int i = 0; i < 3; i++)
+                {
+                    Handle handle = new Handle(tf, null, track);
+                    handle.wayPoint.transform = Matrix.CreateTranslation(1000 + i * 3000, 2000 + i % 2 * 3000, 0);
+                    handle.wayPoint.chronoLine = i == 0;
+                    handle.segments.Add(new DirtBike.Segment(handle) { type = DirtBike.ProfileType.Straight, length = 1000, height = 100 });
+                    handle.segments[0].wayPoint.diffuseAlpha = 1;
+                    track.handles.Add(handle);
+                }
+                track.BuildWayPoints();
+                Assert.NotEmpty(track.wayPoints);
+                Assert.All(track.wayPoints, w => Assert.Equal((1f, 0f), (w.diffuseAlpha, w.heightAlpha)));
+
+                Handle edited = track.handles[0];
+                edited.segments.Add(new DirtBike.Segment(edited) { type = DirtBike.ProfileType.Other, length = 1000, height = 100 });
+                edited.segments.ForEach(segment => segment.selected = true);
+                edited.SetSelectedSegments(DirtBike.ParameterType.Height, 250, DirtBike.ProfileType.Other);
+                Assert.Equal(new[] { 100, 250 }, edited.segments.Select(s => s.height));
             });
         }
     }

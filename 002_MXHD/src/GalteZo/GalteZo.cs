@@ -339,6 +339,7 @@ namespace GalteZo
         public void Dispose()
         {
             userChoice.Save();
+            if (timer != null) timer.Dispose();
         }
 
         #region AI
@@ -1363,7 +1364,8 @@ Profiler.ToString(), TunableManager.ToString());
 
         private void timerCallBack(object o)
         {
-            if (dirtBike != null) dirtBike.applyChanges = true;
+            DirtBike current = dirtBike;
+            if (current != null) current.applyChanges = true;
         }
         System.Threading.Timer timer;
 
@@ -1449,7 +1451,7 @@ Profiler.ToString(), TunableManager.ToString());
             Stream stream = null;
             if (isStoring)
             {
-                stream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write);
+                stream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
                 BinaryWriter binaryWriter = new BinaryWriter(stream);
                 binaryWriter.Write(FILETYPE);
                 binaryWriter.Write((int)1);
@@ -1481,13 +1483,13 @@ Profiler.ToString(), TunableManager.ToString());
             {
                 if (evoloaded == false)
                 {
-                    stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                    stream = File.Exists(fileName) ? new FileStream(fileName, FileMode.Open, FileAccess.Read) : null;
                     if (stream == null)
                     {
                         TF.MessageBox(string.Format("Evo File not found.\n\n{0}", fileName));
                         return false;
                     }
-                    BinaryReader binaryReader = new BinaryReader(stream);
+                    using BinaryReader binaryReader = new BinaryReader(stream);
                     char[] cc = binaryReader.ReadChars(4);
                     int version = binaryReader.ReadInt32();
                     iteration = binaryReader.ReadInt32();

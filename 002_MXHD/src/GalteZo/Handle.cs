@@ -379,7 +379,7 @@ namespace GalteZo
                 {
                     if (s.type != profileType && profileType != DirtBike.ProfileType.All && profileType != DirtBike.ProfileType.FirstOneOnly)
                     {
-                        return;
+                        continue;
                     }
 
                     switch (parameterType)

@@ -134,7 +134,7 @@ namespace GalteZo
             tf.arrow = new Mesh(tf, "models/other/arrow", null);
             tf.skyBox = new SkyBox(tf);
 
-            Stream trackStream = new FileStream(Path.Combine(AppContext.BaseDirectory, "tracks", TrackName + ".tra"), FileMode.Open, FileAccess.Read);
+            using Stream trackStream = new FileStream(Path.Combine(AppContext.BaseDirectory, "tracks", TrackName + ".tra"), FileMode.Open, FileAccess.Read);
             tf.dirtBike.ReadFromStream(trackStream);
             tf.dirtBike.CreateTerrain();
 

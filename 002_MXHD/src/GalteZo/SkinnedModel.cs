@@ -102,7 +102,7 @@ namespace GalteZo.SkinnedModel
                 frames = null;
             }
 
-            for (int i = 0; i < this.instances.Count; ++i)
+            for (int i = this.instances.Count - 1; i >= 0; --i)
                 instances[i].Destroy();
 
             if (this.referenceMesh == null)
@@ -453,7 +453,7 @@ namespace GalteZo.SkinnedModel
         }
 #endregion
         #region ToString
-        public string ToString()
+        public override string ToString()
         {
             return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", this.Name);
         }
@@ -749,7 +749,7 @@ namespace GalteZo.SkinnedModel
                                 {
                                     pass.Apply();
 
-                                    tf.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, part.VertexOffset, part.StartIndex, part.NumVertices, part.StartIndex, part.PrimitiveCount);
+                                    tf.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, part.VertexOffset, 0, part.NumVertices, part.StartIndex, part.PrimitiveCount);
                                 }
                             }
                         }
@@ -777,7 +777,7 @@ namespace GalteZo.SkinnedModel
                                         {
                                             pass.Apply();
 
-                                            tf.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, part.VertexOffset, part.StartIndex, part.NumVertices, part.StartIndex, part.PrimitiveCount);
+                                            tf.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, part.VertexOffset, 0, part.NumVertices, part.StartIndex, part.PrimitiveCount);
                                         }
                                     }
                                 }
@@ -1043,7 +1043,7 @@ namespace GalteZo.SkinnedModel
                     if (animation.poses[poseIndex][j].bone == -2)
                     {
                         animation.poses[poseIndex][j].bone = j;
-                        animation.poses[poseIndex][j].transform = animation.poses[poseIndex - 1][j].transform;
+                        animation.poses[poseIndex][j].transform = poseIndex > 0 ? animation.poses[poseIndex - 1][j].transform : modelInfo.bindPose[j];
                         animation.poses[poseIndex][j].time = prevTime;
                     }
                 }
@@ -1157,7 +1157,7 @@ namespace GalteZo.SkinnedModel
             this.acc = 0.0f;
 
             // move to time
-            this.currentTime = TimeSpan.Zero;
+            this.currentTime = TimeSpan.FromSeconds(time);
             this.UpdateBoneTransforms(TimeSpan.Zero, true);
             for(int i = 0; i < boneTransforms.Length; i++)
             {
@@ -1341,7 +1341,7 @@ namespace GalteZo.SkinnedModel
             if (interpolate)
             {
                 TimeSpan prevFrameTime = this.currentAnimation.poses[prevFrame][0].time;
-                TimeSpan nextFrameTime = this.currentAnimation.poses[frame][0].time;
+                TimeSpan nextFrameTime = this.currentAnimation.poses[frame][0].time + (frame == 0 ? this.currentAnimation.duration : TimeSpan.Zero);
                 float tween = (float)(this.currentTime.Ticks - prevFrameTime.Ticks) / (float)(nextFrameTime.Ticks - prevFrameTime.Ticks);
                 for (int i = 0; i < this.currentAnimation.poses[frame].Length; i++)
                 {

@@ -29,8 +29,8 @@ namespace GalteZo.DS
 
             float l = length;
             float r = radius;
-            float nx = l / r;
-            float ny = r / l;
+            float nx = l / (float)Math.Sqrt(l * l + r * r);
+            float ny = r / (float)Math.Sqrt(l * l + r * r);
 
             float c, s;
             float x, y;

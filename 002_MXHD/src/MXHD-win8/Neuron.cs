@@ -58,7 +58,7 @@ namespace GalteZo
 			if (max > min)
 				value = (value+normalizer)*(max-min)/(2*normalizer) + min;
 			else
-				value = normalizer;
+				value = min;
 			return value;
 		}
 

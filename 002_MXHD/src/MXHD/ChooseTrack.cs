@@ -111,8 +111,8 @@ namespace GalteZo {
             title.Position = new Vector2(853 - title.Width / 2, 30);
             buttons[0].Position = new Vector2(250 - buttons[0].Width / 2, 370);
             buttons[1].Position = new Vector2(250 - buttons[1].Width / 2, 450);
-            buttons[2].Position = new Vector2(250 - buttons[1].Width / 2, 530);
-            buttons[3].Position = new Vector2(640 - buttons[2].Width / 2, 610);
+            buttons[2].Position = new Vector2(250 - buttons[2].Width / 2, 530);
+            buttons[3].Position = new Vector2(640 - buttons[3].Width / 2, 610);
             
             focus = 3;
             AddMenuSound(new MenuSound(tf.SafeLoad<SoundEffect>("Sound/Voice/Select your track A"), tf.userChoice.VolumeVoice));

@@ -52,7 +52,7 @@ namespace GalteZo
 		{
 			get
 			{
-				return 84;
+				return 81;
 			}
 		}
 

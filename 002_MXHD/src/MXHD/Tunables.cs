@@ -205,11 +205,13 @@ namespace GalteZo
             if (!loaded && File.Exists(Path.Combine(AppContext.BaseDirectory, "settings.txt")))
             {
                 Stream stream = TitleContainer.OpenStream("settings.txt");
-                StreamReader file = new StreamReader(stream);
+                using (StreamReader file = new StreamReader(stream))
                 while (!file.EndOfStream)
                 {
                     string line = file.ReadLine();
                     string[] split = line.Split(new char[] { '=', ';' });
+                    if (split.Length < 2)
+                        continue;
                     float value = 0;
                     TF.TryParseFloat(split[1], out value);
                     string name = split[0];
@@ -294,7 +296,7 @@ namespace GalteZo
             }
             else
             {
-                stringBuilder.AppendFormat(CultureInfo.InvariantCulture, "{0}={1:g3};", name, value);
+                stringBuilder.AppendFormat(CultureInfo.InvariantCulture, "{0} = {1:g3}\n", name, value);
             }
             return stringBuilder.ToString();
         }

@@ -69,7 +69,9 @@ namespace GalteZo {
                 selectedBike = (int)seed % 5;
                 selectedBiker = (int)seed / 5;
             }
-            loaded = true;
+            if (!TF.GuideIsVisible) {
+                loaded = true;
+            }
         }
 
         void GetStorageDevice(IAsyncResult result) {
@@ -87,7 +89,7 @@ namespace GalteZo {
                     if (!container.FileExists(filename)) {
                         return;
                     }
-                    Stream stream = container.OpenFile(filename, FileMode.Open);
+                    using Stream stream = container.OpenFile(filename, FileMode.Open);
                     if (stream == null) {
                         return;
                     }
@@ -146,7 +148,7 @@ namespace GalteZo {
             }
             if (device.IsConnected) {
                 try {
-                    Stream stream = container.OpenFile("mxhd.sav", FileMode.OpenOrCreate);
+                    using Stream stream = container.OpenFile("mxhd.sav", FileMode.Create);
                     if (stream == null) {
                         return;
                     }

@@ -280,7 +280,7 @@ namespace GalteZo
             }
             set
             {
-                if (traveller != null)
+                if (traveller != null && targetBike != null)
                 {
                     Vector3 Position = value.Translation;
 

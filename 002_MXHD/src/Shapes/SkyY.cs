@@ -39,7 +39,7 @@ namespace GalteZo.DS
             offset.X += 0.1f * deltaTime;
             offset.Y += 0.1f * deltaTime;
             offset.X %= len.X / repeatuv.X;
-            offset.Y %= len.Y / repeatuv.X;
+            offset.Y %= len.Y / repeatuv.Y;
         }
         internal virtual Vector3 CameraPosition
         {
@@ -113,7 +113,7 @@ namespace GalteZo.DS
             offset.X += 0.1f * deltaTime;
             offset.Y += 0.1f * deltaTime;
             offset.X %= len.X / repeatuv.X;
-            offset.Y %= len.Y / repeatuv.X;
+            offset.Y %= len.Y / repeatuv.Y;
         }
         internal override Vector3 CameraPosition
         {

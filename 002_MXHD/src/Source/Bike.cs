@@ -153,7 +153,7 @@ namespace GalteZo
                         int c = -1;
                         for (int j = 0; j < submit; j += 2)
                         {
-                            short sample = (short)Sound.ReadSample(currentSound.Buffer, j);
+                            short sample = (short)Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
                             sample = (short)(sample * m + sample * c * j / submit);
                             Sound.WriteSample(workBuffer, j, sample);
                         }
@@ -168,7 +168,7 @@ namespace GalteZo
                         int c = 1;
                         for (int j = 0; j < submit; j += 2)
                         {
-                            short sample = (short)Sound.ReadSample(currentSound.Buffer, j);
+                            short sample = (short)Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
                             sample = (short)(sample * m + sample * c * j / submit);
                             Sound.WriteSample(workBuffer, j, sample);
                         }
@@ -1571,7 +1571,7 @@ namespace GalteZo
                 br.ReadInt32();
                 if (!dirtBikes.TryGetValue(trackName, out dirtBike))
                 {
-                    Stream trackStream = new FileStream("tracks/" + trackName + ".tra", FileMode.Open, FileAccess.Read);
+                    using Stream trackStream = new FileStream("tracks/" + trackName + ".tra", FileMode.Open, FileAccess.Read);
                     dirtBike = new DirtBike(tf, null);
                     dirtBike.ReadFromStream(trackStream);
                     dirtBike.CreateTerrain();
@@ -2907,7 +2907,7 @@ namespace GalteZo
                                         Vector3 worldForce = -LinearVelocity10;
                                         worldForce.Normalize();
                                         worldForce *= LinearVelocity10.Length() * LinearVelocity10.Length() * (float)DragVelocitySquared + (float)DragConstant;
-                                        Vector3 worldTorqueYo = Vector3.TransformNormal(worldTorque, (Matrix)MainFrame.body.Transform);
+                                        Vector3 worldTorqueYo = Vector3.TransformNormal(localTorque, (Matrix)MainFrame.body.Transform);
                                         MainFrame.body.AddForce((dVector3)worldForce);
                                         MainFrame.body.AddTorque((dVector3)Vector3.Cross(worldTorqueYo, worldForce));
                                     }

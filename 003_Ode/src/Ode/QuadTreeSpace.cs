@@ -144,7 +144,7 @@ namespace Ode {
             //clean all the geoms first
             cleanGeoms();
 
-            Blocks[0].Collide(data, callback);
+            Blocks[0].Collide(userData, callback);
 
             lock_count--;
         }
@@ -159,7 +159,7 @@ namespace Ode {
             g1.recomputeAABB();
 
             //collide using quadtree
-            if(g1.parent_space==this) {
+            if(g1.parent_space==this&&g1.tome!=-1) {
                 int BlockNum = g1.tome;
                 Blocks[BlockNum].collideDynamic(g1, Blocks[BlockNum].FirstDynamic, userData, callback);
                 Blocks[BlockNum].collideStatic(g1, Blocks[BlockNum].FirstStatic, userData, callback);

@@ -71,7 +71,7 @@ namespace Ode
             Vector3.Subtract(ref C, ref A, out AC);
             Vector3.Subtract(ref C, ref B, out BC);
             Vector3.Cross(ref AB, ref AC, out normal);
-            if (normal.Length() < 1)
+            if (normal.Length() <= 1e-4f * AB.Length() * AC.Length())
             {
                 return false;
             }

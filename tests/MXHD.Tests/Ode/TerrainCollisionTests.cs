@@ -73,6 +73,33 @@ namespace MXHD.Tests
             Assert.Same(terrain, contacts[0].g2);
         }
 
+        // The same ground, 16x16 nodes of 100 cm rising 0.5 along X, as a Z-up TerrainZ and as a Y-up TerrainY.
+        [Fact]
+        public void Rays_step_a_cell_at_a_time_down_to_Z_up_and_Y_up_terrain_and_the_Y_up_normal_is_up() {
+            const int N = 16;
+            var heights = new float[N * N];
+            for (int z = 0; z < N; z++)
+                for (int x = 0; x < N; x++)
+                    heights[z * N + x] = 50 * x;
+            var terrainZ = new TerrainZ(null, heights, N * 100);
+            var terrainY = new TerrainY(null, heights, N * 100);
+            var contacts = new ContactGeomList(8);
+
+            // a 1000 long ray straight down from 500 meets the ground at 265 (x=530)
+            var ray = Placed(new Ray(null, 1000) { Dir = -dVector3.UnitZ }, new dVector3(530, 840, 500));
+            Assert.Equal(1, Geom.Collide(terrainZ, ray, Geom.CollisionFlags.None, contacts, 0));
+            Near(new dVector3(530, 840, 265), contacts[0].pos);
+            ray.Dir = -dVector3.UnitY;
+            Placed(ray, new dVector3(530, 500, 840));
+            Assert.Equal(1, Geom.Collide(terrainY, ray, Geom.CollisionFlags.None, contacts, 0));
+            Near(new dVector3(530, 265, 840), contacts[0].pos);
+
+            // the Z-up terrain's normal points into the ground (the bike turns it over), the Y-up one's up out of it
+            float s = MathF.Sqrt(5);
+            Near(new dVector3(1, 0, -2) / s, terrainZ.GetNormal(530f, 840f));
+            Near(new dVector3(-1, 2, 0) / s, terrainY.GetNormal(530f, 840f));
+        }
+
         // Mesh space: a ramp rising 100 over x 0..200 then a flat top up to x=400, y -100..100.
         // The mesh is turned 90 degrees about Z and moved, so mesh (x,y,z) is world (1000-y, 2000+x, 50+z).
         [Fact]
@@ -125,6 +152,17 @@ namespace MXHD.Tests
                 Near(5, Math.Abs(contacts[i].pos.X - 1050));
             }
             Near(2100, contacts[0].pos.X + contacts[1].pos.X);
+        }
+
+        // A mesh in metres: a flat 0.5 x 0.5 square, its two triangles far under one square unit.
+        [Fact]
+        public void Sphere_touches_a_small_scale_trimesh() {
+            var vertices = new[] { new dVector3(0, 0, 0), new dVector3(0.5f, 0, 0), new dVector3(0.5f, 0.5f, 0), new dVector3(0, 0.5f, 0) };
+            var mesh = new TriMesh(null, new TriMeshData(vertices, new[] { 0, 1, 2, 0, 2, 3 }), new ThreadVariables());
+            var contacts = new ContactGeomList(8);
+            var sphere = Placed(new Sphere(null, 0.1f), new dVector3(0.3f, 0.1f, 0.09f));
+            Assert.Equal(1, Geom.Collide(mesh, sphere, Geom.CollisionFlags.None, contacts, 0));
+            Check(contacts[0], mesh, new dVector3(0.3f, 0.1f, 0), -dVector3.UnitZ, 0.01f);
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using Ode;
 using Ode.Joints;
 using Xunit;
+using Vector2 = Microsoft.Xna.Framework.Vector2;
 
 namespace MXHD.Tests
 {
@@ -76,6 +78,32 @@ namespace MXHD.Tests
             Assert.Equal(2, g.Cur);
             g.EmptyContacts();
             Assert.Empty(b1.jointNodes);                // contacts left the bodies
+        }
+
+        [Fact]
+        public void Quadtree_space_hands_the_callers_data_on_and_still_collides_a_disabled_geom_asked_for() {
+            World w = NewWorld();
+            var space = new QuadTreeSpace(null, new Vector2(0, 0), new Vector2(100000, 100000), 6);     // as PhysicsScene builds it
+            Sphere s1 = new Sphere(space, 10) { Body = NewBody(w, 0, 0, 0, 10) }, s2 = new Sphere(space, 10) { Body = NewBody(w, 15, 0, 0, 10) };
+            var seen = new List<object>();
+            space.Collide("step", (data, o1, o2) => seen.Add(data));
+            Assert.Equal(new object[] { "step" }, seen);
+            s2.IsEnabled = false;                       // the space drops it from its tree at the next clean
+            Assert.Equal(1, Geom.Collide(space, s2, Geom.CollisionFlags.None, new ContactGeomList(4), 0));
+        }
+
+        [Fact]
+        public void A_geom_moved_to_another_body_leaves_that_body_in_place() {
+            World w = NewWorld();
+            Body a = NewBody(w, 0, 0, 0, 10), b = NewBody(w, 100, 0, 0, 10);
+            Sphere s = new Sphere(null, 10) { Body = a };
+            dMatrix offset = dMatrix.Identity;
+            offset.pos = new dVector3(0, 0, 20);
+            s.OffsetTransform = offset;
+            s.Body = b;                                 // as Frame.Merge does: new body, then its offset
+            s.OffsetTransform = offset;
+            Assert.Equal(new dVector3(100, 0, 20), s.Position);
+            Assert.Equal(new dVector3(100, 0, 0), b.Position);
         }
 
         [Fact]

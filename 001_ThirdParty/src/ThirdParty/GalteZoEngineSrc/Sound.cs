@@ -40,7 +40,7 @@ namespace GalteZo
         public Sound(string waveFileName)
         {
             name = Path.GetFileNameWithoutExtension(waveFileName);
-            Stream waveData = File.Open(waveFileName, FileMode.Open, FileAccess.Read);
+            using Stream waveData = File.Open(waveFileName, FileMode.Open, FileAccess.Read);
             BinaryReader reader = new BinaryReader(waveData);
 
             ReadString(reader, 4); // Ignore RIFF
@@ -57,7 +57,7 @@ namespace GalteZo
             fmtBlockAlign = reader.ReadInt16();
             reader.ReadInt16(); // Ignore bits per sample
 
-            if (subChunk1Size == 18)
+            if (subChunk1Size > 16)
             {
                 int junk = reader.ReadInt16();
                 reader.ReadBytes(junk);

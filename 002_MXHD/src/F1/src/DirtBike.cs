@@ -951,6 +951,7 @@ namespace GalteZo
                 tf.GraphicsDevice.Viewport = viewportBak;
 
                 renderTargets[currentRenderTarget].GetData(hh);
+                renderTargets[currentRenderTarget].Dispose();
             }
         }
 
@@ -1344,8 +1345,8 @@ namespace GalteZo
                 wayPoint.banking = parameterA.Z;
                 Vector3 parameterB = parametersB.Evaluate(length);
                 wayPoint.height = parameterB.X;
-                wayPoint.heightAlpha = parameterB.Y;
-                wayPoint.diffuseAlpha = parameterB.Z;
+                wayPoint.heightAlpha = parameterB.Z;
+                wayPoint.diffuseAlpha = parameterB.Y;
 
                 Vector3 position = positions.Evaluate(length);
                 wayPoint.Pos = position;
@@ -1714,6 +1715,8 @@ namespace GalteZo
             int NUM_INDICES = bufferWithSkirt ? +66 * +66 * 6 : +64 * 64 * 6;
             terrainV = new VertexPosition[NUM_VERTICES];
             terrainI = new ushort[NUM_INDICES];
+            if (terrainIB != null) terrainIB.Dispose();
+            if (terrainVB != null) terrainVB.Dispose();
             terrainIB = new IndexBuffer(graphicsDevice, IndexElementSize.SixteenBits, NUM_INDICES, BufferUsage.None);
             terrainVB = new VertexBuffer(graphicsDevice, new VertexDeclaration(VertexPosition.VertexElements), NUM_VERTICES, BufferUsage.None);
 
@@ -2160,8 +2163,8 @@ namespace GalteZo
 
                     Vector3 parameterB = parametersB.Evaluate(start);
                     wayPoint.height = parameterB.X;
-                    wayPoint.heightAlpha = parameterB.Y;
-                    wayPoint.diffuseAlpha = parameterB.Z;
+                    wayPoint.heightAlpha = parameterB.Z;
+                    wayPoint.diffuseAlpha = parameterB.Y;
 
                     wayPoint.gate = false;
                     wayPoint.chronoLine = false;

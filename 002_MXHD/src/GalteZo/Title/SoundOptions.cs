@@ -127,10 +127,6 @@ namespace GalteZo
 				}
 				if (state.IsButtonJustPressed(Buttons2.A) || state.IsButtonJustPressed(Buttons2.Start))
 				{
-					tf.userChoice.volumeInterface = volumeInterface;
-					tf.userChoice.volumeVoice = volumeVoice;
-					tf.userChoice.volumeMusic = volumeMusic;
-					tf.userChoice.volumeBikeEngines = volumeBikeEngines;
 					MediaPlayer.Volume = tf.userChoice.VolumeMusic;
 
 					start = true;

@@ -87,7 +87,7 @@ namespace Ode.Joints
                 OdeMath.dMULTIPLY1_331(out offset, ref node0.body.p.posr, ref q);
             }
             else
-                q = node0.body.p.posr.pos;
+                offset = node0.body.p.posr.pos;
         }
 
         public void SetPosition(Vector3 pos, float dPos)

@@ -111,10 +111,10 @@ namespace Ode
         public Vector3 GetNormal(int x, int z)
         {
             Vector3 v1 = new Vector3(2 * nodeLength, 0, 0);
-            Vector3 v2 = new Vector3(0, 2 * nodeLength, 0);
-            v1.Z = GetHeight(x + 1, z) - GetHeight(x - 1, z);
-            v2.Z = GetHeight(x, z + 1) - GetHeight(x, z - 1);
-            Vector3 normal = Vector3.Cross(v1, v2);
+            Vector3 v2 = new Vector3(0, 0, 2 * nodeLength);
+            v1.Y = GetHeight(x + 1, z) - GetHeight(x - 1, z);
+            v2.Y = GetHeight(x, z + 1) - GetHeight(x, z - 1);
+            Vector3 normal = Vector3.Cross(v2, v1);
             normal.Normalize();
             return normal;
         }
@@ -601,6 +601,7 @@ namespace Ode
             dVector3 origPos = ray.Pos;
             dVector3 pos = ray.Pos;
             float lengthStep = Math.Min(terrain.nodeLength, ray.length);
+            dir *= lengthStep;
             float maxLength = ray.length;
             float length = 0;
             pos += dir;

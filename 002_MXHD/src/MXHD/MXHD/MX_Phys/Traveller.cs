@@ -58,7 +58,7 @@ namespace GalteZo
         {
             get
             {
-                return body.LinearVel + Vector3.Cross(body.AngularVel, new Vector3(0.0f, 0.0f, -distance));
+                return body.LinearVel + Vector3.Cross(body.AngularVel, geom.Position - body.Position);
             }
         }
 

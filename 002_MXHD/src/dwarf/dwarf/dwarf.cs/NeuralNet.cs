@@ -391,7 +391,7 @@ namespace GalteZo
 
                 s = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
-                BinaryReader br = new BinaryReader(s);
+                using BinaryReader br = new BinaryReader(s);
 
                 br.ReadChars(4);
 

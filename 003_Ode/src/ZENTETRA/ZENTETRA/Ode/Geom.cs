@@ -155,6 +155,7 @@ public abstract class Geom : OdeMath
                     if (body != null)
                         body.geoms.Remove(this);
                     body = value;
+                    ClearOffset();
                     final = body.p;
                     body.geoms.Add(this);
                 }
