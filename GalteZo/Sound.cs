@@ -59,8 +59,8 @@ namespace GalteZo
 
             if (subChunk1Size > 16)
             {
-                int junk = reader.ReadInt16();
-                reader.ReadBytes(junk);
+                int extraFormatSize = reader.ReadInt16();
+                reader.ReadBytes(extraFormatSize);
             }
 
             string chunkID = ReadString(reader, 4);

@@ -7,7 +7,7 @@ namespace GalteZo.SkinnedModel
     public class Animation
     {
         public List<Keyframe[]> poses;
-        public List<BoneAnimation> boneAnimation;
+        public List<BoneAnimation> boneAnimations;
         public TimeSpan duration;
         public bool trick = true;
         public bool turnHandleBar = false;
@@ -18,10 +18,10 @@ namespace GalteZo.SkinnedModel
         {
         }
 
-        public Animation(List<BoneAnimation> boneAnimation, TimeSpan duration)
+        public Animation(List<BoneAnimation> boneAnimations, TimeSpan duration)
         {
             this.duration = duration;
-            this.boneAnimation = boneAnimation;
+            this.boneAnimations = boneAnimations;
         }
     }
 }

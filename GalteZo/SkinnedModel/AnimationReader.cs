@@ -9,9 +9,9 @@ namespace GalteZo.SkinnedModel
         protected override Animation Read(ContentReader input, Animation existingInstance)
         {
             TimeSpan duration = input.ReadObject<TimeSpan>();
-            List<BoneAnimation> boneAnimation = input.ReadObject<List<BoneAnimation>>();
+            List<BoneAnimation> boneAnimations = input.ReadObject<List<BoneAnimation>>();
 
-            return new Animation(boneAnimation, duration);
+            return new Animation(boneAnimations, duration);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace GalteZo.SkinnedModel
     /// </summary>
     public struct Keyframe
     {
-        // Two unit vectors are normalized when they lengths lie between tolerances.
+        // Two unit vectors are normalized when their lengths lie between tolerances.
         private const float tol = 0.1f;
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace GalteZo.SkinnedModel
             this.transform = transform;
         }
 
-        public static bool CheckVectorIsNormlized(Vector3 v)
+        public static bool CheckVectorIsNormalized(Vector3 v)
         {
             float l = v.Length();
             if (l > 1.0f + tol)
@@ -58,16 +58,16 @@ namespace GalteZo.SkinnedModel
             Vector3 v1 = new Vector3(m.M11, m.M12, m.M13);
             Vector3 v2 = new Vector3(m.M21, m.M22, m.M23);
             Vector3 v3 = new Vector3(m.M31, m.M32, m.M33);
-            // first check maginutudes are 1
-            if (!CheckVectorIsNormlized(v1))
+            // first check magnitudes are 1
+            if (!CheckVectorIsNormalized(v1))
             {
                 return false;
             }
-            if (!CheckVectorIsNormlized(v2))
+            if (!CheckVectorIsNormalized(v2))
             {
                 return false;
             }
-            if (!CheckVectorIsNormlized(v3))
+            if (!CheckVectorIsNormalized(v3))
             {
                 return false;
             }

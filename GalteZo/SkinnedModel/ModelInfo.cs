@@ -141,10 +141,10 @@ namespace GalteZo.SkinnedModel
         public float radius = -1;
         public Color color = Color.White;
 
-        public ModelInfo(IList<Matrix> transform, IList<Matrix> absoluteTransform, IList<int> skeletonHierarchy,
+        public ModelInfo(IList<Matrix> bindPose, IList<Matrix> absoluteTransform, IList<int> skeletonHierarchy,
                          IList<FrameInfo> frameInfo, bool skinning, bool receiveShadows, Color color)
         {
-            bindPose = transform;
+            this.bindPose = bindPose;
             this.absoluteTransform = absoluteTransform;
             this.skeletonHierarchy = skeletonHierarchy;
             this.frameInfo = frameInfo;

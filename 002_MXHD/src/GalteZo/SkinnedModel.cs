@@ -973,10 +973,10 @@ namespace GalteZo.SkinnedModel
             {
                 List<Keyframe> keyframes = new List<Keyframe>();
 
-                int numBones = animation.boneAnimation.Count;
+                int numBones = animation.boneAnimations.Count;
                 for (int i = 0; i < numBones; i++)
                 {
-                    BoneAnimation ba = animation.boneAnimation[i];
+                    BoneAnimation ba = animation.boneAnimations[i];
 
                     int bone = -1;
                     bool success = modelInfo.boneMap.TryGetValue(ba.name, out bone);
