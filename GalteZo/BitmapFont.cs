@@ -34,8 +34,7 @@ namespace GalteZo
         {
             get
             {
-                int i = c;
-                return characters[i - start];
+                return characters[c - start];
             }
         }
 
@@ -43,8 +42,7 @@ namespace GalteZo
         {
             get
             {
-                Rectangle r = this['A'];
-                return r.Height + 1;
+                return this['A'].Height + 1;
             }
         }
 

@@ -10,8 +10,7 @@ namespace GalteZo.SkinnedModel
             int bone = input.ReadObject<int>();
             TimeSpan time = input.ReadObject<TimeSpan>();
             Microsoft.Xna.Framework.Matrix transform = input.ReadObject<Microsoft.Xna.Framework.Matrix>();
-            Keyframe keyframe = new Keyframe(bone, time, transform);
-            return keyframe;
+            return new Keyframe(bone, time, transform);
         }
     }
 }

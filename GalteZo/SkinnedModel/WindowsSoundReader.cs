@@ -15,13 +15,12 @@ namespace GalteZo.SkinnedModel
 
             Convert(buffer);
 
-            Sound sound = new Sound(
+            return new Sound(
                 sampleRate,
                 channels,
                 fmtBlockAlign,
                 name,
                 buffer);
-            return sound;
         }
 
         protected virtual void Convert(byte[] buffer)
