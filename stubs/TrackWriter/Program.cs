@@ -1,6 +1,6 @@
 // Writes the race tracks <Name>.tra into the folder given, with the game's own DirtBike.WriteToStream (version 40): each track is a closed loop of
 // handles, one per side of a polygon; a side is a few segments of the game's profiles (straights, a curve, bumps, whoops, a table-top jump).
-// Needs a display for the GraphicsDevice a DirtBike is made with: xvfb-run -a dotnet run --project stubs/TrackWriter -- 002_MXHD/tracks
+// Needs a display for the GraphicsDevice a DirtBike is made with: xvfb-run -a dotnet run --project stubs/TrackWriter -- tracks
 using System;
 using System.Collections.Generic;
 using System.IO;
