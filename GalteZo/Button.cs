@@ -55,7 +55,7 @@ namespace GalteZo
             }
 
             tf.spriteBatch.End();
-            tf.DrawText(stringBuilder, position + new Vector2((float)(Width / 2 - x), 15), Color.Black, FontEnum.GunPlay_Big, Color.Black, 0, 0);
+            tf.DrawText(stringBuilder, position + new Vector2(Width / 2 - x, 15), Color.Black, FontEnum.GunPlay_Big, Color.Black, 0, 0);
             tf.FlushText();
             tf.spriteBatch.Begin();
         }

@@ -18,7 +18,7 @@ namespace GalteZo
             int y = 600;
             foreach (Button button in buttons)
             {
-                button.Position = new Vector2(1280 / 2.0f - button.Width / 2, y);
+                button.Position = new Vector2(RenderWindowWidth / 2.0f - button.Width / 2, y);
                 y += 80;
             }
         }

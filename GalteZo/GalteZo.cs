@@ -221,13 +221,13 @@ namespace GalteZo
         private Mesh.DebugRender debugRender;
         internal int numMeshesToShadowRender;
         private bool runningInTrackEditor;
-        Tunable Terrain_ShadowBias = TunableManager.Add("Terrain_ShadowBias", -1.0f, true);
-        Tunable Terrain_ShadowSmooth = TunableManager.Add("Terrain_ShadowSmooth", 1.0f * 1000, true);
-        Tunable Terrain_FilterWidth = TunableManager.Add("Terrain_FilterWidth", 0.1f, true);
-        Tunable Mesh_ShadowBias = TunableManager.Add("Mesh_ShadowBias", -1.0f, true);
-        Tunable Mesh_ShadowSmooth = TunableManager.Add("Mesh_ShadowSmooth", 1.0f * 1000, true);
-        Tunable Mesh_FilterWidth = TunableManager.Add("Mesh_FilterWidth", 0.1f, true);
-        internal Tunable FarClip = TunableManager.Add("FarClip_XBOX360", 100.0f * 1000, true);
+        Tunable Terrain_ShadowBias = TunableManager.Add("Terrain_ShadowBias", -1.0f, tunableManagerEnabled);
+        Tunable Terrain_ShadowSmooth = TunableManager.Add("Terrain_ShadowSmooth", 1.0f * 1000, tunableManagerEnabled);
+        Tunable Terrain_FilterWidth = TunableManager.Add("Terrain_FilterWidth", 0.1f, tunableManagerEnabled);
+        Tunable Mesh_ShadowBias = TunableManager.Add("Mesh_ShadowBias", -1.0f, tunableManagerEnabled);
+        Tunable Mesh_ShadowSmooth = TunableManager.Add("Mesh_ShadowSmooth", 1.0f * 1000, tunableManagerEnabled);
+        Tunable Mesh_FilterWidth = TunableManager.Add("Mesh_FilterWidth", 0.1f, tunableManagerEnabled);
+        internal Tunable FarClip = TunableManager.Add("FarClip_XBOX360", 100.0f * 1000, tunableManagerEnabled);
         Matrix[] LightViewProjMatrix = new Matrix[2];
         int[] ShadowMapSize = new int[2];
         ShadowMapEnum shadowMap0Index = ShadowMapEnum.UNKNOWN;
@@ -490,11 +490,11 @@ namespace GalteZo
         }
         internal void Report()
         {
-            string s1 = ((RaceScene)currentScene).TrackName;
+            string trackName = ((RaceScene)currentScene).TrackName;
             Stream stream = new FileStream("AI/Evolution1.txt", FileMode.Append, FileAccess.Write);
             StreamWriter sw = new StreamWriter(stream);
             s.Length = 0;
-            s.AppendFormat("{0} {1} Id ", s1, iteration);
+            s.AppendFormat("{0} {1} Id ", trackName, iteration);
             for (int i = 0; i < subAIs.Count; i++)
                 s.AppendFormat("{0} ", subAIs[i].id);
             s.AppendFormat("Fitness ");
@@ -524,7 +524,7 @@ namespace GalteZo
                 stream = new FileStream("AI/Evolution2.txt", FileMode.Append, FileAccess.Write);
                 sw = new StreamWriter(stream);
                 s.Length = 0;
-                s.AppendFormat("{0} {1} ", s1, iteration);
+                s.AppendFormat("{0} {1} ", trackName, iteration);
 
                 float sum = 0;
                 int i;
@@ -793,7 +793,7 @@ namespace GalteZo
             GraphicsDevice.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Color.White, 1, 0);
             if (renderShadow == Mesh.Flags.RenderStaticShadow)
             {
-                dirtBike.SetupViewProjection(shadowMaps[0].matView, shadowMaps[0].matProj);
+                dirtBike.SetupViewProjection(shadowMaps[(int)ShadowMapEnum.MainTrack].matView, shadowMaps[(int)ShadowMapEnum.MainTrack].matProj);
                 dirtBike.DrawTerrain(true);
             }
             for (int m = 0; m < shadowMeshes.Count; m++)
@@ -828,9 +828,9 @@ namespace GalteZo
             LightViewProjMatrix[0] = Matrix.Multiply(currentShadow.matView, currentShadow.matProj);
             ShadowMapSize[0] = currentShadow.texture.Width;
             effect.Parameters["ShadowMap0"].SetValue(currentShadow.texture);
-            if (shadowMaps[(int)ShadowMapEnum.NUMSTATIC].texture != null)
+            if (shadowMaps[(int)ShadowMapEnum.DynamicObjects].texture != null)
             {
-                currentShadow = shadowMaps[(int)ShadowMapEnum.NUMSTATIC];
+                currentShadow = shadowMaps[(int)ShadowMapEnum.DynamicObjects];
                 LightViewProjMatrix[1] = Matrix.Multiply(currentShadow.matView, currentShadow.matProj);
                 ShadowMapSize[1] = currentShadow.texture.Width;
                 effect.Parameters["ShadowMap1"].SetValue(currentShadow.texture);
@@ -850,7 +850,7 @@ namespace GalteZo
                 LightViewProjMatrix[0] = Matrix.Multiply(currentShadow.matView, currentShadow.matProj);
                 ShadowMapSize[0] = currentShadow.texture.Width;
             }
-            currentShadow = shadowMaps[(int)ShadowMapEnum.NUMSTATIC];
+            currentShadow = shadowMaps[(int)ShadowMapEnum.DynamicObjects];
             if (currentShadow.texture != null)
             {
                 LightViewProjMatrix[1] = Matrix.Multiply(currentShadow.matView, currentShadow.matProj);
@@ -871,7 +871,7 @@ namespace GalteZo
                 Vector2 position = new Vector2(viewInverse.Translation.X, Camera.Transform.Translation.Y);
                 position.X = (float)Math.Floor(position.X / dirtBike.length) * dirtBike.length;
                 position.Y = (float)Math.Floor(position.Y / dirtBike.length) * dirtBike.length;
-                ShadowMapEnum newShadowMapIndex = (ShadowMapEnum)((position.X == 0 && position.Y == 0) ? 0 : 1);
+                ShadowMapEnum newShadowMapIndex = (position.X == 0 && position.Y == 0) ? ShadowMapEnum.MainTrack : ShadowMapEnum.Perimeter;
                 if ((newShadowMapIndex != shadowMap0Index) || (position != shadowMap0Position))
                 {
                     shadowMap0Index = newShadowMapIndex;
@@ -887,7 +887,7 @@ namespace GalteZo
             }
 
             MarkMeshesToShadowRender(Mesh.Flags.RenderDynamicShadow);
-            ShadowRenderMeshes(Mesh.Flags.RenderDynamicShadow, ShadowMapEnum.NUMSTATIC);
+            ShadowRenderMeshes(Mesh.Flags.RenderDynamicShadow, ShadowMapEnum.DynamicObjects);
         }
         protected void Draw2B()
         {
@@ -1372,8 +1372,7 @@ Profiler.ToString(), TunableManager.ToString());
         public object Click()
         {
             RaceScene raceScene = currentScene as RaceScene;
-            object o = raceScene.Click();
-            return o;
+            return raceScene.Click();
         }
         public bool GetPointerPos(ref Vector3 pos)
         {
@@ -1454,7 +1453,7 @@ Profiler.ToString(), TunableManager.ToString());
                 stream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
                 BinaryWriter binaryWriter = new BinaryWriter(stream);
                 binaryWriter.Write(FILETYPE);
-                binaryWriter.Write((int)1);
+                binaryWriter.Write(1);
                 binaryWriter.Write(iteration);
                 binaryWriter.Write(subAIs.Count);
                 binaryWriter.Write(normalizers.Length);
@@ -1537,15 +1536,15 @@ Profiler.ToString(), TunableManager.ToString());
         internal bool BackPropagation(object data, int i, int numIterations, StringBuilder stringBuilder)
         {
             NeuralNet net = (NeuralNet)data;
-            float ll = (float)Math.Log(AIParams.learningRate[1] / AIParams.learningRate[0]);
-            float learningRate = AIParams.learningRate[0] * (float)Math.Exp(i * ll / AIParams.numIterations);
+            float logRateRatio = (float)Math.Log(AIParams.learningRate[1] / AIParams.learningRate[0]);
+            float learningRate = AIParams.learningRate[0] * (float)Math.Exp(i * logRateRatio / AIParams.numIterations);
 
             int subAIIdx = subAIs.Count;
             int sampleIdx = 0;
             if (subAIIdx < EvoParams.numSubAIs / 2)
             {
-                int kk = samples.Count / (EvoParams.numSubAIs / 2);
-                sampleIdx = TF.RandInt(subAIIdx * kk, (subAIIdx + 1) * kk);
+                int samplesPerSubAI = samples.Count / (EvoParams.numSubAIs / 2);
+                sampleIdx = TF.RandInt(subAIIdx * samplesPerSubAI, (subAIIdx + 1) * samplesPerSubAI);
             }
             else
                 sampleIdx = TF.RandInt(0, samples.Count);

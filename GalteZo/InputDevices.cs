@@ -116,14 +116,14 @@ namespace GalteZo {
     }
 
     public class TouchPanel2 {
-        public bool JustTabbed;
+        public bool JustTapped;
         public Vector2 Position;
 
         public void Update(float deltaTime) {
-            JustTabbed = false;
+            JustTapped = false;
             foreach (TouchLocation touch in TouchPanel.GetState()) {
                 if (touch.State == TouchLocationState.Pressed) {
-                    JustTabbed = true;
+                    JustTapped = true;
                     Position = touch.Position;
                 }
             }

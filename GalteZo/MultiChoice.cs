@@ -56,24 +56,24 @@ namespace GalteZo
                     if (cycle)
                     {
                         index = 0;
-                        var c0 = changeValue.GetInstance();
-                        c0.Volume = tf.userChoice.VolumeInterface;
-                        c0.Play();
+                        var instance = changeValue.GetInstance();
+                        instance.Volume = tf.userChoice.VolumeInterface;
+                        instance.Play();
 
                     }
                     else
                     {
                         index = choices.Length - 1;
-                        var c1 = valueNotChanged.GetInstance();
-                        c1.Volume = tf.userChoice.VolumeInterface;
-                        c1.Play();
+                        var instance = valueNotChanged.GetInstance();
+                        instance.Volume = tf.userChoice.VolumeInterface;
+                        instance.Play();
                     }
                 }
                 else
                 {
-                    var c2 = changeValue.GetInstance();
-                    c2.Volume = tf.userChoice.VolumeInterface;
-                    c2.Play();
+                    var instance = changeValue.GetInstance();
+                    instance.Volume = tf.userChoice.VolumeInterface;
+                    instance.Play();
                 }
                 choiceAction(choices[index]);
             }
@@ -87,23 +87,23 @@ namespace GalteZo
                     if (cycle)
                     {
                         index = choices.Length - 1;
-                        var c3 = changeValue.GetInstance();
-                        c3.Volume = tf.userChoice.VolumeInterface;
-                        c3.Play();
+                        var instance = changeValue.GetInstance();
+                        instance.Volume = tf.userChoice.VolumeInterface;
+                        instance.Play();
                     }
                     else
                     {
                         index = 0;
-                        var c4 = valueNotChanged.GetInstance();
-                        c4.Volume = tf.userChoice.VolumeInterface;
-                        c4.Play();
+                        var instance = valueNotChanged.GetInstance();
+                        instance.Volume = tf.userChoice.VolumeInterface;
+                        instance.Play();
                     }
                 }
                 else
                 {
-                    var c5 = changeValue.GetInstance();
-                    c5.Volume = tf.userChoice.VolumeInterface;
-                    c5.Play();
+                    var instance = changeValue.GetInstance();
+                    instance.Volume = tf.userChoice.VolumeInterface;
+                    instance.Play();
                 }
                 choiceAction(choices[index]);
             }

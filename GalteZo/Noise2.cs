@@ -49,15 +49,15 @@ namespace GalteZo
 		{
 
 			float value0, value1, sx;
-			int bx0, bx1, b09, b10 ;
+			int bx9, bx0, bx1, bx2 ;
 			float rx0, rx1;
 
 
-			setup(arg, out bx0, out bx1, out b09, out b10, out rx0, out rx1 );
+			setup(arg, out bx9, out bx0, out bx1, out bx2, out rx0, out rx1 );
 			sx = s_curve(rx0);
 			
-			value0 = h[ p[ bx1 ] ] + rx0 * ( h[ p [ b09 ] ] - h[ p[ bx0 ] ] ) / 2;
-			value1 = h[ p[ b09 ] ] + rx1 * ( h[ p [ b10 ] ] - h[ p[ bx1 ] ] ) / 2;
+			value0 = h[ p[ bx0 ] ] + rx0 * ( h[ p [ bx1 ] ] - h[ p[ bx9 ] ] ) / 2;
+			value1 = h[ p[ bx1 ] ] + rx1 * ( h[ p [ bx2 ] ] - h[ p[ bx0 ] ] ) / 2;
 
 			return lerp( sx, value0, value1 );
 		}

@@ -117,8 +117,7 @@ namespace GalteZo
 
         protected void SetViewpoint(Vector3 eye, Vector3 target)
         {
-            Matrix m = Matrix.CreateLookAt(eye, target, tf.UpWorld);
-            camera.View = m;
+            camera.View = Matrix.CreateLookAt(eye, target, tf.UpWorld);
         }
 
         protected void LoadTextures()
@@ -221,7 +220,7 @@ namespace GalteZo
             {
                 ThrowBall(new Vector2(tf.ViewportSize.X / 2, tf.ViewportSize.Y / 2));
             }
-            if (tf.TouchPanel2.JustTabbed)
+            if (tf.TouchPanel2.JustTapped)
             {
                 ThrowBall(new Vector2(tf.TouchPanel2.Position.X, tf.TouchPanel2.Position.Y));
             }

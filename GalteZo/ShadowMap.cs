@@ -62,7 +62,7 @@ namespace GalteZo
 			float width2 = width;
 			float height2 = height;
 
-			Vertex2D[] vertexBuffer = new Vertex2D[]
+			Vertex2D[] vertices = new Vertex2D[]
 			{
 				new Vertex2D(
 					new Vector4(-1, -1, 0.5f, 1),
@@ -86,16 +86,16 @@ namespace GalteZo
 				)
 			};
 
-			VertexBuffer sphereVertexBuffer = new VertexBuffer(
+			VertexBuffer fullScreenVertexBuffer = new VertexBuffer(
 				device,
 				new VertexDeclaration(
 					Vertex2D.VertexElements
 				),
-				vertexBuffer.Length,
+				vertices.Length,
 				BufferUsage.None);
 
-			sphereVertexBuffer.SetData(vertexBuffer);
-			return sphereVertexBuffer;
+			fullScreenVertexBuffer.SetData(vertices);
+			return fullScreenVertexBuffer;
 		}
 
 		internal void SetMatrices(Vector3 position, float radius, Vector3 lightDirection, float radiusMultiplier)
@@ -173,8 +173,8 @@ namespace GalteZo
 
 			shadowDistanceTable[0] = (float)shadowDistanceTable0;
 			shadowDistanceTable[1] = (float)shadowDistanceTable1;
-			shadowDistanceTable[2] = (float)0.0f;
-			shadowDistanceTable[3] = (float)0.0f;
+			shadowDistanceTable[2] = 0.0f;
+			shadowDistanceTable[3] = 0.0f;
 
 			for (int shadowMapType = 0; shadowMapType < 1; shadowMapType++)
 			{

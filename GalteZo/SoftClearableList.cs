@@ -61,7 +61,7 @@ namespace GalteZo
         }
         protected DynamicSoundEffectInstance New()
         {
-            return new DynamicSoundEffectInstance(22050, AudioChannels.Mono);
+            return new DynamicSoundEffectInstance(SoundEngine.SampleRate, AudioChannels.Mono);
         }
         public void Clear()
         {

@@ -93,7 +93,7 @@ namespace GalteZo
 			lock (background)
 			{
 				tf.spriteBatch.Draw(background, new Vector2(0, 0), null, Color.White);
-				tf.spriteBatch.Draw(mxhd, new Vector2((1280 - 864) / 2 + pos, 200), Color.White);
+				tf.spriteBatch.Draw(mxhd, new Vector2((RenderWindowWidth - 864) / 2 + pos, 200), Color.White);
 				foreach (Button button in buttons)
 				{
 					button.Draw();

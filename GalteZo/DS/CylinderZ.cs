@@ -61,7 +61,7 @@ namespace GalteZo.DS
 
             // compute the positions of the vertices and
             // the normal for the circular frame
-            float theta = MathHelper.TwoPi/40;
+            float theta = MathHelper.TwoPi/numSlices;
             float c = (float)Math.Cos(theta);
             float s = (float)Math.Sin(theta);
 
@@ -78,7 +78,7 @@ namespace GalteZo.DS
             float du = -0.05f;
 
             // loop around all the points
-            for (k = 0; k <= 40; k++)
+            for (k = 0; k <= numSlices; k++)
             {
                 int s1 = nV;
 
@@ -96,7 +96,7 @@ namespace GalteZo.DS
                 Vertices[nV++] = new VertexPositionNormalTexture(position, normal, uv);
 
                 // create the indices
-                if (k != 40)
+                if (k != numSlices)
                 {
                     Indices[nI++] = (UInt16)s1;
                     Indices[nI++] = (UInt16)(s1 + 2);
@@ -124,7 +124,7 @@ namespace GalteZo.DS
             du = 0.05f;
 
             // loop around all the points
-            for (k = 0; k <= 40; k++)
+            for (k = 0; k <= numSlices; k++)
             {
                 int s2 = nV;
 
@@ -142,7 +142,7 @@ namespace GalteZo.DS
                 Vertices[nV++] = new VertexPositionNormalTexture(position, normal, uv);
 
                 // create the indices
-                if (k != 40)
+                if (k != numSlices)
                 {
                     Indices[nI++] = (UInt16)s2;
                     Indices[nI++] = (UInt16)(s2 + 1);

@@ -885,12 +885,12 @@ namespace GalteZo.SkinnedModel
                     tf.SetupRenderStates();
 
                     tf.GraphicsDevice.BlendState = BlendState.Additive;
-                    int k1 = modelInfo.frameInfo.Count;
+                    int frameCount = modelInfo.frameInfo.Count;
                     for (int i = 0; i < numInstances; i++)
                     {
                         if (getInstance(i).selected)
                         {
-                            for (int j = this.startBone; j < k1; j++)
+                            for (int j = this.startBone; j < frameCount; j++)
                             {
                                 Frame frame = getInstance(i).frames[j];
                                 frame.DrawSelected();
@@ -1312,16 +1312,16 @@ namespace GalteZo.SkinnedModel
 
             this.currentTime = time;
 
-            int nextFrame = this.currentAnimation.poses.Count;
+            int endFrame = this.currentAnimation.poses.Count;
             if (this.currentAnimation.trick)
-                nextFrame--;
+                endFrame--;
 
             int frame = 0;
-            for (; frame < nextFrame && this.currentAnimation.poses[frame][0].time <= this.currentTime; frame++) ;
+            for (; frame < endFrame && this.currentAnimation.poses[frame][0].time <= this.currentTime; frame++) ;
             int prevFrame = frame - 1;
 
             bool interpolate = true;
-            if (frame == nextFrame)
+            if (frame == endFrame)
             {
                 if (!this.currentAnimation.trick)
                 {
@@ -1336,7 +1336,7 @@ namespace GalteZo.SkinnedModel
             for (int i = 0; i < this.currentAnimation.poses[prevFrame].Length; i++)
             {
                 Keyframe kf = this.currentAnimation.poses[prevFrame][i];
-                boneTransforms[(int)kf.bone] = kf.transform;
+                boneTransforms[kf.bone] = kf.transform;
             }
             if (interpolate)
             {
@@ -1346,7 +1346,7 @@ namespace GalteZo.SkinnedModel
                 for (int i = 0; i < this.currentAnimation.poses[frame].Length; i++)
                 {
                     Keyframe kf = this.currentAnimation.poses[frame][i];
-                    boneTransforms[(int)kf.bone] = Matrix.Lerp(boneTransforms[(int)kf.bone], kf.transform, tween);
+                    boneTransforms[kf.bone] = Matrix.Lerp(boneTransforms[kf.bone], kf.transform, tween);
                 }
             }
 
