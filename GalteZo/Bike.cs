@@ -92,23 +92,23 @@ namespace GalteZo
             SoundEffect.DistanceScale = 1000;
 
             sounds[(int)BS.LowRev] = new List<SoundInstance>();
-            sounds[(int)BS.LowRev].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\LowRev4")));
+            sounds[(int)BS.LowRev].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\LowRev4")));
             currentSound = sounds[(int)BS.LowRev][0];
 
             sounds[(int)BS.LowAcc] = new List<SoundInstance>();
-            sounds[(int)BS.LowAcc].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\LowAccFast")));
+            sounds[(int)BS.LowAcc].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\LowAccFast")));
 
             sounds[(int)BS.HighAcc] = new List<SoundInstance>();
-            sounds[(int)BS.HighAcc].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\HighAcc2")));
-            sounds[(int)BS.HighAcc].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\HighAcc3")));
-            sounds[(int)BS.HighAcc].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\HighAcc4")));
-            sounds[(int)BS.HighAcc].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\HighAcc5")));
+            sounds[(int)BS.HighAcc].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\HighAcc2")));
+            sounds[(int)BS.HighAcc].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\HighAcc3")));
+            sounds[(int)BS.HighAcc].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\HighAcc4")));
+            sounds[(int)BS.HighAcc].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\HighAcc5")));
 
             sounds[(int)BS.HighDec] = new List<SoundInstance>();
-            sounds[(int)BS.HighDec].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\MedCruise")));
+            sounds[(int)BS.HighDec].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\MedCruise")));
 
             sounds[(int)BS.LowDec] = new List<SoundInstance>();
-            sounds[(int)BS.LowDec].Add(new SoundInstance((Sound)tf.SafeLoad<Sound>("Sound\\MedCruise")));
+            sounds[(int)BS.LowDec].Add(new SoundInstance(tf.SafeLoad<Sound>("Sound\\MedCruise")));
 
             bikeSound = tf.soundEngine.MonoSounds.GetInstance();
             count = bikeSound.GetSampleSizeInBytes(System.TimeSpan.FromMilliseconds(20));
@@ -143,7 +143,7 @@ namespace GalteZo
                 {
                     int submit = 0;
                     if (channel == 0)
-                        submit = Math.Min(count, (int)((currentSound.Buffer.Length - currentSound.position) / 2 & ~1));
+                        submit = Math.Min(count, (currentSound.Buffer.Length - currentSound.position) / 2 & ~1);
                     else
                         submit = Math.Min(count, currentSound.Buffer.Length - currentSound.position);
 
@@ -153,7 +153,7 @@ namespace GalteZo
                         int c = -1;
                         for (int j = 0; j < submit; j += 2)
                         {
-                            short sample = (short)Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
+                            short sample = Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
                             sample = (short)(sample * m + sample * c * j / submit);
                             Sound.WriteSample(workBuffer, j, sample);
                         }
@@ -168,7 +168,7 @@ namespace GalteZo
                         int c = 1;
                         for (int j = 0; j < submit; j += 2)
                         {
-                            short sample = (short)Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
+                            short sample = Sound.ReadSample(currentSound.Buffer, currentSound.position + j);
                             sample = (short)(sample * m + sample * c * j / submit);
                             Sound.WriteSample(workBuffer, j, sample);
                         }
@@ -203,7 +203,7 @@ namespace GalteZo
                             SoundInstance newSound;
                             do
                             {
-                                newSound = (SoundInstance)sounds[(int)currentSoundID][autoRand.Next(sounds[(int)currentSoundID].Count)];
+                                newSound = sounds[(int)currentSoundID][autoRand.Next(sounds[(int)currentSoundID].Count)];
                             } while (newSound == currentSound);
                             currentSound = newSound;
                         }
@@ -230,7 +230,7 @@ namespace GalteZo
                 bikeEmitter.Position = (Vector3)MainFrame.body.Position;
                 bikeEmitter.Velocity = (Vector3)MainFrame.body.LinearVel;
                 bikeSound.Apply3D(tf.Camera.Listeners, bikeEmitter);
-                float acceletare = Accelerate;
+                float accelerate = Accelerate;
                 float velocity = Microsoft.Xna.Framework.Vector3.Dot(LinearVelocity10, Forward);
                 switch (state)
                 {
@@ -244,27 +244,27 @@ namespace GalteZo
                         switch (currentSoundID)
                         {
                             case BS.LowRev:
-                                if (acceletare > .5f)
+                                if (accelerate > .5f)
                                     Play(BS.LowAcc, true, true);
                                 break;
                             case BS.LowAcc:
-                                if (acceletare < .5f)
+                                if (accelerate < .5f)
                                     Play(BS.LowRev, true, true);
                                 if (velocity > 1200)
                                     Play(BS.HighAcc, false, false);
                                 break;
                             case BS.HighAcc:
-                                if (acceletare < .5f)
+                                if (accelerate < .5f)
                                     Play(BS.HighDec, true, true);
                                 break;
                             case BS.HighDec:
-                                if (acceletare > .5f)
+                                if (accelerate > .5f)
                                     Play(BS.HighAcc, true, true);
                                 if (velocity < 1000)
                                     Play(BS.LowDec, true, true);
                                 break;
                             case BS.LowDec:
-                                if (acceletare > .5f)
+                                if (accelerate > .5f)
                                     Play(BS.LowAcc, true, true);
                                 if (velocity < 300)
                                     Play(BS.LowRev, true, true);
@@ -326,7 +326,7 @@ namespace GalteZo
         protected Vector3 savedFrontWheelContactNormal = Vector3.UnitZ;
         protected Vector3 savedBackWheelContactNormal = Vector3.UnitZ;
 
-        private Normalizer VelocityNormalizer = new Normalizer(-AIParams.acceletorMultiplier[0], 1 + AIParams.acceletorMultiplier[0]);
+        private Normalizer VelocityNormalizer = new Normalizer(-AIParams.acceleratorMultiplier[0], 1 + AIParams.acceleratorMultiplier[0]);
 
         internal SkidMark[] skidMarks = new SkidMark[2];
         internal ContactGeomList contactGeomList = new ContactGeomList(10);
@@ -563,10 +563,10 @@ namespace GalteZo
 
         private Ball AttachBall(JointGroup jointGroup, SkinnedModel.Frame a, SkinnedModel.Frame b)
         {
-            Ball fixedJoint = new Ball(ps.world, jointGroup);
-            fixedJoint.Attach(GetBody(a), GetBody(b));
-            fixedJoint.Data = b;
-            return fixedJoint;
+            Ball ballJoint = new Ball(ps.world, jointGroup);
+            ballJoint.Attach(GetBody(a), GetBody(b));
+            ballJoint.Data = b;
+            return ballJoint;
         }
 
         // if the bodies b and a are not a single shape, we only have a ball joint.
@@ -929,9 +929,9 @@ namespace GalteZo
         {
             output = new FileStream(trainingSetName, FileMode.Append, FileAccess.Write);
             bw = new BinaryWriter(output);
-            bw.Write((int)1);
-            bw.Write((string)ps.rc.TrackName);
-            bw.Write((int)SampleVersion);
+            bw.Write(1);
+            bw.Write(ps.rc.TrackName);
+            bw.Write(SampleVersion);
         }
 
         #endregion
@@ -950,7 +950,7 @@ namespace GalteZo
         object[] table4 = new object[4];
         private string oneSpaceString = " ";
         private string emptyString = "";
-        private StringBuilder s2 = new StringBuilder();
+        private StringBuilder evoStringBuilder = new StringBuilder();
 
         #region Race Results
 
@@ -972,28 +972,28 @@ namespace GalteZo
         {
             int min, sec, hun;
             TF.ConvertTime(out min, out sec, out hun, tf.periodTime);
-            s2.Length = 0;
-            s2.AppendFormat("Evolution\n");
+            evoStringBuilder.Length = 0;
+            evoStringBuilder.AppendFormat("Evolution\n");
             if (currentSubAI != null)
             {
-                s2.AppendFormat("{0}, Bike {1} Id {2} It {3} F ({4}) {5} (({6}) {7:d2}:{8:d2})\n",
+                evoStringBuilder.AppendFormat("{0}, Bike {1} Id {2} It {3} F ({4}) {5} (({6}) {7:d2}:{8:d2})\n",
                     aIType, id, currentSubAI.id, currentSubAI.iteration, (int)currentSubAI.fitness, (int)fitness, tf.iteration, min, sec);
             }
             else
             {
-                s2.AppendFormat("{0}, Bike {1} Id {2} (({3}) {4:d2}:{5:d2})\n",
+                evoStringBuilder.AppendFormat("{0}, Bike {1} Id {2} (({3}) {4:d2}:{5:d2})\n",
                     aIType, id, (int)fitness, tf.iteration, min, sec);
             }
             for (int i = 0; i < tf.bikes.Count; i++)
             {
-                s2.AppendFormat("{0} ", (int)tf.bikes[i].fitness);
+                evoStringBuilder.AppendFormat("{0} ", (int)tf.bikes[i].fitness);
             }
-            s2.AppendFormat("\n");
+            evoStringBuilder.AppendFormat("\n");
             for (int i = 0; i < tf.subAIs.Count; i++)
             {
-                s2.AppendFormat("SubAI {0} Id {1} It {2} U {3} F {4} \n", i, tf.subAIs[i].id, tf.subAIs[i].iteration, tf.subAIs[i].used, (int)tf.subAIs[i].fitness);
+                evoStringBuilder.AppendFormat("SubAI {0} Id {1} It {2} U {3} F {4} \n", i, tf.subAIs[i].id, tf.subAIs[i].iteration, tf.subAIs[i].used, (int)tf.subAIs[i].fitness);
             }
-            tf.DrawText(s2, new Vector2(250, 47f), Color.White, FontEnum.Small);
+            tf.DrawText(evoStringBuilder, new Vector2(250, 47f), Color.White, FontEnum.Small);
             tf.FlushText();
         }
 
@@ -1295,7 +1295,7 @@ namespace GalteZo
         internal void StartAnimation(int nId, bool transition)
         {
             BikeAnimation bikeAnimation = (BikeAnimation)nId;
-            if (nId <= 0 || nId >= 22)
+            if (nId <= 0 || nId >= (int)BikeAnimation.NUM)
                 bikeAnimation = BikeAnimation.Pose0;
             if (transition)
             {
@@ -1602,7 +1602,7 @@ namespace GalteZo
             InitSound();
             InitActions();
             Progress(bikeModelName);
-            bike = new SkinnedModel.Mesh(tf, ps, bikeModelName, (SkinnedModel.Mesh)null);
+            bike = new SkinnedModel.Mesh(tf, ps, bikeModelName, null);
             bike.Instantiate();
             bike.Density = 0.001f;
             bike.SetFlags(SkinnedModel.Mesh.Flags.CastShadows | SkinnedModel.Mesh.Flags.ReceiveShadows | SkinnedModel.Mesh.Flags.Skinned | SkinnedModel.Mesh.Flags.Physics);
@@ -1610,11 +1610,11 @@ namespace GalteZo
             Progress(manTextureName);
             if (manTextureName == "")
             {
-                man = new SkinnedModel.Mesh(tf, ps, "Models/BikesAndBikers/C_Orange_Bot", (SkinnedModel.Mesh)null);
+                man = new SkinnedModel.Mesh(tf, ps, "Models/BikesAndBikers/C_Orange_Bot", null);
             }
             else
             {
-                man = new SkinnedModel.Mesh(tf, ps, "Models/BikesAndBikers/C_Orange", (SkinnedModel.Mesh)null);
+                man = new SkinnedModel.Mesh(tf, ps, "Models/BikesAndBikers/C_Orange", null);
                 man.ReplacementTexture = tf.SafeLoad<Texture2D>(manTextureName);
             }
             man.Instantiate();
@@ -1899,7 +1899,7 @@ namespace GalteZo
             SetJointsERPandCFM();
             skidMarks[0] = new SkidMark(tf);
             skidMarks[1] = new SkidMark(tf);
-            respawnTestSphere = new Ode.Sphere((Space)null, 150);
+            respawnTestSphere = new Ode.Sphere(null, 150);
             physicsReady = true;
             if (tf.RenderOnlyOneBike)
             {
@@ -2728,8 +2728,8 @@ namespace GalteZo
                                     float angle = 0;
                                     float rollCorrection = 0;
                                     Vector3 localLinearVelocity10 = Vector3.TransformNormal(LinearVelocity10, Matrix.Transpose((Matrix)MainFrame.body.Transform));
-                                    Vector3 velocity3 = ((Matrix)MainFrame.body.Transform).Translation;
-                                    Vector3 mapNormal = ps.terrain.GetNormal(velocity3.X, velocity3.Y);
+                                    Vector3 mainFramePosition = ((Matrix)MainFrame.body.Transform).Translation;
+                                    Vector3 mapNormal = ps.terrain.GetNormal(mainFramePosition.X, mainFramePosition.Y);
                                     if (speed > 50)
                                     {
                                         angle = OdeMath.dAtan2(localLinearVelocity10.X, localLinearVelocity10.Y);
@@ -2799,8 +2799,8 @@ namespace GalteZo
                                         {
                                             StartAnimation(BikeAnimation.Left, true);
                                         }
-                                        else if (curAnimId == 1 ||
-                                            curAnimId == 2)
+                                        else if (curAnimId == (int)BikeAnimation.Left ||
+                                            curAnimId == (int)BikeAnimation.Right)
                                         {
                                             StartAnimation(BikeAnimation.Pose0, true);
                                         }
@@ -2867,7 +2867,7 @@ namespace GalteZo
                                     else
                                     {
                                         mapNormal.Z = 0;
-                                        heightDrag = (velocity3.Z - 60 - ps.terrain.GetHeight(velocity3.X, velocity3.Y) - 100 * mapNormal.Length()) / 60;
+                                        heightDrag = (mainFramePosition.Z - 60 - ps.terrain.GetHeight(mainFramePosition.X, mainFramePosition.Y) - 100 * mapNormal.Length()) / 60;
                                         heightDrag = OdeMath.Clamp(0, heightDrag, 1);
                                     }
                                     Vector3 forcePos;
@@ -2881,7 +2881,7 @@ namespace GalteZo
                                         forcePos.Normalize();
                                         forcePos *= accelerate * (float)BrakeForce * Traction;
                                     }
-                                    Vector2 localLinearVelocity2 = new Vector2(LinearVelocity10.X, LinearVelocity10.Y);
+                                    Vector2 horizontalVelocity = new Vector2(LinearVelocity10.X, LinearVelocity10.Y);
                                     if (accelerate > 0)
                                     {
                                         Vector3 localTorque = new Vector3(0, 0,
@@ -2892,7 +2892,7 @@ namespace GalteZo
                                         MainFrame.body.AddForce((dVector3)worldForce);
                                         MainFrame.body.AddTorque((dVector3)Vector3.Cross(worldTorque, worldForce));
                                     }
-                                    else if (localLinearVelocity2.Length() > 1)
+                                    else if (horizontalVelocity.Length() > 1)
                                     {
                                         Vector3 localTorque = new Vector3(0, (float)BrakeFront, (float)BrakePos);
                                         Vector3 worldTorque = Vector3.TransformNormal(localTorque, (Matrix)MainFrame.body.Transform);
@@ -2900,16 +2900,15 @@ namespace GalteZo
                                         MainFrame.body.AddForce((dVector3)worldForce);
                                         MainFrame.body.AddTorque((dVector3)Vector3.Cross(worldTorque, worldForce));
                                     }
-                                    if (localLinearVelocity2.Length() > 1)
+                                    if (horizontalVelocity.Length() > 1)
                                     {
                                         Vector3 localTorque = new Vector3(0, 0, (float)DragPos);
                                         Vector3 worldTorque = Vector3.TransformNormal(localTorque, (Matrix)MainFrame.body.Transform);
                                         Vector3 worldForce = -LinearVelocity10;
                                         worldForce.Normalize();
                                         worldForce *= LinearVelocity10.Length() * LinearVelocity10.Length() * (float)DragVelocitySquared + (float)DragConstant;
-                                        Vector3 worldTorqueYo = Vector3.TransformNormal(localTorque, (Matrix)MainFrame.body.Transform);
                                         MainFrame.body.AddForce((dVector3)worldForce);
-                                        MainFrame.body.AddTorque((dVector3)Vector3.Cross(worldTorqueYo, worldForce));
+                                        MainFrame.body.AddTorque((dVector3)Vector3.Cross(worldTorque, worldForce));
                                     }
                                     bike["GuidonFourche"].LocalTransform = Matrix.CreateRotationZ(angle2) * bike.modelInfo.bindPose[bike["GuidonFourche"].frameIndex];
                                     saveBodies();
@@ -3107,13 +3106,13 @@ namespace GalteZo
             {
                 SkinnedModel.Animation animation = man.GetCurrentAnimation();
                 SkinnedModel.Animation nextAnimation = man.GetNextAnimation();
-                if (animation.nId < 6)
+                if (animation.nId < (int)BikeAnimation.firstTrick)
                 {
-                    if (animation.nId == 1 || animation.nId == 2)
+                    if (animation.nId == (int)BikeAnimation.Left || animation.nId == (int)BikeAnimation.Right)
                     {
                         if (nextAnimation != null)
                         {
-                            return nextAnimation.nId >= 6;
+                            return nextAnimation.nId >= (int)BikeAnimation.firstTrick;
                         }
                     }
                     return false;
@@ -3128,13 +3127,13 @@ namespace GalteZo
             {
                 SkinnedModel.Animation currentAnimation = man.GetCurrentAnimation();
                 SkinnedModel.Animation nextAnimation = man.GetNextAnimation();
-                if (currentAnimation.nId < 14)
+                if (currentAnimation.nId < (int)BikeAnimation.firstAirTrick)
                 {
-                    if (currentAnimation.nId == 1 || currentAnimation.nId == 2)
+                    if (currentAnimation.nId == (int)BikeAnimation.Left || currentAnimation.nId == (int)BikeAnimation.Right)
                     {
                         if (nextAnimation != null)
                         {
-                            return nextAnimation.nId >= 14;
+                            return nextAnimation.nId >= (int)BikeAnimation.firstAirTrick;
                         }
                     }
                     return false;
@@ -3244,7 +3243,7 @@ namespace GalteZo
                 case ControlType.Bot_ReplayTrainingSet: // Replay training set
                     current.dirtBike = tf.DirtBike;
                     int wp = current.wayPointId;
-                    current = (Sample)tf.samples[currentSampleId];
+                    current = tf.samples[currentSampleId];
                     current.wayPointId = wp;
                     currentSampleId++;
                     currentSampleId %= tf.samples.Count;

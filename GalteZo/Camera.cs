@@ -88,7 +88,7 @@ namespace GalteZo
             Body body2 = o2.Body;
 
             int oldContactPoints = contactGroup.Cur;
-            int collisionPoints = Geom.Collide(o1, o2, 0, contactGroup.contactGeoms, oldContactPoints);
+            int collisionPoints = Geom.Collide(o1, o2, Geom.CollisionFlags.None, contactGroup.contactGeoms, oldContactPoints);
 
             for (int i = 0; i < collisionPoints; i++)
             {
@@ -409,7 +409,7 @@ namespace GalteZo
             Vector3 _X = transform.Right;
             Vector3 _Y = tf.UpWorld;
             Vector3 _Z = transform.Up;
-            Vector3 _Right = transform.Forward;
+            Vector3 _Forward = transform.Forward;
             Vector3 Position = transform.Translation;
 
 
@@ -419,7 +419,7 @@ namespace GalteZo
 
 
             // POSITION
-            Position += _X * DPosition.X + _Z * DPosition.Y + _Right * DPosition.Z;
+            Position += _X * DPosition.X + _Z * DPosition.Y + _Forward * DPosition.Z;
 
 
             // ROTATION
@@ -427,7 +427,7 @@ namespace GalteZo
             transform *= D;
             D = Matrix.CreateFromAxisAngle(_Y, DRotation.Y);
             transform *= D;
-            D = Matrix.CreateFromAxisAngle(_Right, DRotation.Z);
+            D = Matrix.CreateFromAxisAngle(_Forward, DRotation.Z);
             transform *= D;
             D = Matrix.CreateTranslation(Position);
             transform *= D;
@@ -492,7 +492,7 @@ namespace GalteZo
         public CameraMode Mode
         {
             get { return mode; }
-            set { mode = (CameraMode)((int)value % 3); }
+            set { mode = (CameraMode)((int)value % (int)CameraMode.NUM); }
         }
 
         public AudioListener[] Listeners

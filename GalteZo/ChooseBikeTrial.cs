@@ -37,8 +37,8 @@ namespace GalteZo
             get
             {
                 float drawAspect = tf.ViewportSize.X / tf.ViewportSize.Y;
-                float pos = 0.35f;
-                return Matrix.CreatePerspectiveOffCenter(-(1.0f + pos) * drawAspect, (1.0f - pos) * drawAspect, -1.0f, 1.0f, 2.0f, 1000.0f);
+                float deltaViewX = 0.35f;
+                return Matrix.CreatePerspectiveOffCenter(-(1.0f + deltaViewX) * drawAspect, (1.0f - deltaViewX) * drawAspect, -1.0f, 1.0f, 2.0f, 1000.0f);
             }
         }
 
@@ -204,8 +204,8 @@ namespace GalteZo
             get
             {
                 float drawAspect = tf.ViewportSize.X / tf.ViewportSize.Y;
-                float pos = 0.35f;
-                return Matrix.CreatePerspectiveOffCenter(-(1.0f + pos) * drawAspect, (1.0f - pos) * drawAspect, -1.0f, 1.0f, 2.0f, 1000.0f);
+                float deltaViewX = 0.35f;
+                return Matrix.CreatePerspectiveOffCenter(-(1.0f + deltaViewX) * drawAspect, (1.0f - deltaViewX) * drawAspect, -1.0f, 1.0f, 2.0f, 1000.0f);
             }
         }
 

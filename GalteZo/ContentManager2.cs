@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Storage;
 using GalteZo.SkinnedModel;
-using TF = GalteZo.GalteZo;
 
 namespace GalteZo
 {
@@ -23,9 +22,9 @@ namespace GalteZo
 
 		public int CompareTo(Asset other)
 		{
-			int len = String.Compare(name, other.name);
-			if (len != 0)
-				return len;
+			int result = String.Compare(name, other.name);
+			if (result != 0)
+				return result;
 			return String.Compare(type.ToString(), other.type.ToString());
 		}
 
@@ -42,8 +41,7 @@ namespace GalteZo
 
 		public override T Load<T>(string assetName)
 		{
-			T asset = base.Load<T>(assetName);
-			return asset;
+			return base.Load<T>(assetName);
 		}
 
 		// The content files are named in lower case; the code spells the names in mixed case.

@@ -533,7 +533,7 @@ namespace GalteZo
                     return point / 27.0f;
 
                 default:
-                    return ((float)pProfile[(int)type][point]) * PROFILE_MULTIPLIER;
+                    return pProfile[(int)type][point] * PROFILE_MULTIPLIER;
             }
         }
 
@@ -661,7 +661,7 @@ namespace GalteZo
                 if (renderType == RenderType.Scene)
                 {
                     Vector3 vect1 = V[vertexPos + 2].position - V[vertexPos + 1].position;
-                    Vector3 vect2 = V[vertexPos + -3].position - V[vertexPos + 1].position;
+                    Vector3 vect2 = V[vertexPos - 3].position - V[vertexPos + 1].position;
                     Vector3 normal = Vector3.Cross(vect1, vect2);
                     if (normal.Length() > 1)
                     {
@@ -1118,13 +1118,13 @@ namespace GalteZo
 
             for (int i = 0; i < wayPoints.Count; ++i)
             {
-                WayPoint wayPointPrevious = wayPoints[i];
+                WayPoint wayPoint = wayPoints[i];
                 int prev = i - 3;
                 int next = i + 3;
                 Vector3 vDir = GetWayPoint(next).Pos - GetWayPoint(prev).Pos;
                 vDir.Normalize();
-                wayPointPrevious.Dir = vDir;
-                wayPoints[i] = wayPointPrevious;
+                wayPoint.Dir = vDir;
+                wayPoints[i] = wayPoint;
             }
 
             if (rc != null)
@@ -1608,7 +1608,7 @@ namespace GalteZo
             return modified;
         }
 
-        private void DeleteHandlees()
+        private void DeleteHandles()
         {
             handles.Clear();
         }
@@ -1899,7 +1899,7 @@ namespace GalteZo
             while (blockLength < v)
             {
                 level++;
-                blockLength = (int)(numNodesPerUnitSide * (1 << level));
+                blockLength = numNodesPerUnitSide * (1 << level);
             }
 
             int numTrianglesDrawn = drawTerrainBlock(bRenderDepth, minX, minY, blockLength, level);
@@ -2026,11 +2026,10 @@ namespace GalteZo
             Vector3 up = new Vector3(0, 0, 1);
             Vector3 right;
             Vector3.Cross(ref dir, ref up, out right);
-            Matrix transform = new Matrix(right.X, right.Y, right.Z, 0,
-                                          dir.X, dir.Y, dir.Z, 0,
-                                          up.X, up.Y, up.Z, 0,
-                                          pos.X, pos.Y, pos.Z, 1);
-            return transform;
+            return new Matrix(right.X, right.Y, right.Z, 0,
+                              dir.X, dir.Y, dir.Z, 0,
+                              up.X, up.Y, up.Z, 0,
+                              pos.X, pos.Y, pos.Z, 1);
         }
 
         internal float GetWayPointWidth(int nWayPoint, float dist)
@@ -2144,8 +2143,7 @@ namespace GalteZo
                 parametersB.ComputeSpline();
 
                 wayPoints.Clear();
-                float length = 500;
-                for (float start = length, end = totalLength - 500; start < end; start += BAJA_DIST_WAYPOINTS)
+                for (float start = 500, end = totalLength - 500; start < end; start += BAJA_DIST_WAYPOINTS)
                 {
                     WayPoint wayPoint = new WayPoint();
                     Vector3 v = positions.Evaluate(start + BAJA_DIST_WAYPOINTS) - positions.Evaluate(start);
@@ -2208,14 +2206,14 @@ namespace GalteZo
         public static int GetPowerOfTwo(int f)
         {
             int exponent = 0;
-            int shiftedf = f;
+            int original = f;
 
             while (f != 1)
             {
                 exponent++;
                 f >>= 1;
             }
-            if (shiftedf == (1 << exponent))
+            if (original == (1 << exponent))
             {
                 return exponent;
             }
@@ -2395,7 +2393,7 @@ namespace GalteZo
             numNodesPerSideBeforeCreation = sr.ReadInt32();
             length = sr.ReadSingle();
 #pragma warning disable 219
-            float gearThreshold = sr.ReadSingle();
+            float height = sr.ReadSingle();
 #pragma warning restore 219
 
             nodeLength = length / numNodesPerSideBeforeCreation;
@@ -2468,29 +2466,29 @@ namespace GalteZo
                         flags |= Mesh.Flags.RenderStaticShadow;
                     }
 
-                    Mesh instanceMesh = new Mesh(tf, null, strName, null);
-                    instanceMesh.Priority = 1.0f;
-                    instanceMesh.SetFlags(flags);
-                    instanceMesh.SetShapesType(ShapeType.TriMesh);
-                    instanceMesh.SetCollisionEnabled(collisionEnabled);
-                    instanceMesh.SetupLighting();
+                    Mesh referenceMesh = new Mesh(tf, null, strName, null);
+                    referenceMesh.Priority = 1.0f;
+                    referenceMesh.SetFlags(flags);
+                    referenceMesh.SetShapesType(ShapeType.TriMesh);
+                    referenceMesh.SetCollisionEnabled(collisionEnabled);
+                    referenceMesh.SetupLighting();
 
                     for (int j = 0; j < numInstances; ++j)
                     {
                         Matrix mat = TF.ReadMatrix(sr);
 
-                        Mesh com = new Mesh(tf, null, strName, instanceMesh);
-                        com.Instantiate();
-                        rc.CreateGeoms(com);
-                        com.CreateShapes(Color.White);
-                        com.CreateSelectionShapes();
-                        com.EnableCollision(instanceMesh.IsFlagSet(Mesh.Flags.Collision));
-                        com.Transform = mat;
-                        meshes.Add(com);
+                        Mesh instanceMesh = new Mesh(tf, null, strName, referenceMesh);
+                        instanceMesh.Instantiate();
+                        rc.CreateGeoms(instanceMesh);
+                        instanceMesh.CreateShapes(Color.White);
+                        instanceMesh.CreateSelectionShapes();
+                        instanceMesh.EnableCollision(referenceMesh.IsFlagSet(Mesh.Flags.Collision));
+                        instanceMesh.Transform = mat;
+                        meshes.Add(instanceMesh);
 
                         if (version >= 33)
                         {
-                            com.DeltaHeight = sr.ReadSingle();
+                            instanceMesh.DeltaHeight = sr.ReadSingle();
                         }
                     }
                 }
@@ -2849,9 +2847,9 @@ namespace GalteZo
             graphicsDevice.SetVertexBuffer(skidMarkVB);
             terrainEffect.Parameters["Start"].SetValue(new Vector2(0, 0));
             terrainEffect.Parameters["Scale"].SetValue(1);
-            terrainEffect.Parameters["SkidMarkUnitLength"].SetValue(1.0f / 2048);
-            terrainEffect.Parameters["SkidMarkUnitOffset"].SetValue(0.5f / 2048);
-            terrainEffect.Parameters["SkidMarkTextureSize"].SetValue(2048);
+            terrainEffect.Parameters["SkidMarkUnitLength"].SetValue(1.0f / SkidMark.TEXTURESIZE);
+            terrainEffect.Parameters["SkidMarkUnitOffset"].SetValue(0.5f / SkidMark.TEXTURESIZE);
+            terrainEffect.Parameters["SkidMarkTextureSize"].SetValue(SkidMark.TEXTURESIZE);
 
             TF.D3DPERF_BeginEvent(0xFFFFFFFF, "DrawSkidMarks");
 
@@ -2863,7 +2861,7 @@ namespace GalteZo
                 if (skidMarks[i].Ready && skidMarks[i].IsRenderEnabled)
                 {
                     SkidMark.SkidMarkTexture[] textures = skidMarks[i].GetInfos();
-                    for (int j = 0; j < 2; ++j)
+                    for (int j = 0; j < SkidMark.NUMTEXTURES; ++j)
                     {
                         terrainEffect.Parameters["skidMarkInfo"].SetValue(textures[j].t);
                         for (int pass = 0; pass < numPasses; ++pass)

@@ -154,7 +154,7 @@ namespace GalteZo
             Profiler.Start(0, "  UpdateStates and Controls");
             deltaTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
-            TargetElapsedTime = new TimeSpan((long)(1.0E7f/targetFPS2));
+            TargetElapsedTime = new TimeSpan((long)(TimeSpan.TicksPerSecond/targetFPS2));
             this.gameTime = gameTime;
 
             tf.UpdateStates();

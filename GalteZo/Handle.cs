@@ -208,16 +208,16 @@ namespace GalteZo
 
         public bool DeleteSegment()
         {
-            bool onlyOneSelection = true;
+            bool allSelected = true;
             int i;
             for (i = 0; i < segments.Count; i++)
                 if (!segments[i].selected)
                 {
-                    onlyOneSelection = false;
+                    allSelected = false;
                     break;
                 }
 
-            if (onlyOneSelection)
+            if (allSelected)
                 return false;
 
             bool result = false;

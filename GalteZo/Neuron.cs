@@ -44,19 +44,19 @@ namespace GalteZo
 			max =	Math.Max(value, max);
 		}
 
-		internal float Normalize(float value, float normalizer)
+		internal float Normalize(float value, float multiplier)
 		{
 			if (max > min)
-				value = 2*normalizer*(value-min)/(max-min) - normalizer;
+				value = 2*multiplier*(value-min)/(max-min) - multiplier;
 			else
-				value = normalizer;
+				value = multiplier;
 			return value;
 		}
 
-		internal float DeNormalize(float value, float normalizer)
+		internal float DeNormalize(float value, float multiplier)
 		{
 			if (max > min)
-				value = (value+normalizer)*(max-min)/(2*normalizer) + min;
+				value = (value+multiplier)*(max-min)/(2*multiplier) + min;
 			else
 				value = min;
 			return value;

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Ode;
 using Ode.Joints;
-using TF = GalteZo.GalteZo;
 
 namespace GalteZo
 {
@@ -79,7 +78,7 @@ namespace GalteZo
 		internal void CreateTerrain(float[][] heights, float length)
 		{
 			if (terrain != null)
-				((Geom)terrain).Destroy();
+				terrain.Destroy();
 			terrain = new TerrainTrackAndPerimeterZ(space, heights[0], heights[1], length);
 		}
 		
@@ -89,18 +88,18 @@ namespace GalteZo
 
 			bool camUpdateAlready = rc.camera.TargetBike.ps == this;
 			if (camUpdateAlready)
-				rc.tf.UpdateControls(0.008333334f);
+				rc.tf.UpdateControls(TF.PhysicsStep);
 			foreach (Bike b in bikes)
 				b.UpdateControls(rc.tf.HasFocus && !TunableManager.Focus && rc.camera.Mode != CameraMode.Manual, deltaTime);
 
 			int numSteps = 0;
-			while (numSteps < 2 && sceneTime >= 0.008333334f)
+			while (numSteps < 2 && sceneTime >= TF.PhysicsStep)
 			{
 				if (camUpdateAlready)
-					rc.camera.Update(0.008333334f);
+					rc.camera.Update(TF.PhysicsStep);
 			
 				foreach (Bike b in bikes)
-					b.Update(0.008333334f);
+					b.Update(TF.PhysicsStep);
 				
 				physicsTime++;
 				
@@ -113,19 +112,19 @@ namespace GalteZo
 				space.Collide(this,nearCallBackAction);
 				Profiler.Stop(physicsSceneId, "    Collide");
 				Profiler.Start(physicsSceneId, "    QuickStep");
-				world.QuickStep(0.008333334f);
+				world.QuickStep(TF.PhysicsStep);
 				Profiler.Stop(physicsSceneId, "    QuickStep");
 				space.Update();
 				
 				if (camUpdateAlready)
-					rc.camera.UpdatePhysics(0.008333334f);
+					rc.camera.UpdatePhysics(TF.PhysicsStep);
 
-				sceneTime -= 0.008333334f;
+				sceneTime -= TF.PhysicsStep;
 				numSteps++;
 			}
 
-			while (sceneTime >= 0.008333334f)
-				sceneTime -= 0.008333334f;
+			while (sceneTime >= TF.PhysicsStep)
+				sceneTime -= TF.PhysicsStep;
 		}
 		
 		internal void Draw()
@@ -133,9 +132,9 @@ namespace GalteZo
 		}
 
 		const bool tunableManagerEnabled = true;
-		Tunable SoftContactCFM = TunableManager.Add("SoftContactCFM", 0.00001f, true);
-		Tunable SoftContactERP = TunableManager.Add("SoftContactERP", 0.1f, true);
-		Tunable MaxDepth = TunableManager.Add("MaxDepth", 1f, true);
+		Tunable SoftContactCFM = TunableManager.Add("SoftContactCFM", 0.00001f, tunableManagerEnabled);
+		Tunable SoftContactERP = TunableManager.Add("SoftContactERP", 0.1f, tunableManagerEnabled);
+		Tunable MaxDepth = TunableManager.Add("MaxDepth", 1f, tunableManagerEnabled);
 
 		void NearCallback(object data, Geom o1, Geom o2)
 		{
@@ -221,13 +220,13 @@ namespace GalteZo
 				}
 				if (terrainFrame != null)
 				{
-					terrainFrame.collisionPosition += contact.contactGeom.pos / (float)num;
-					terrainFrame.collisionDepth += contact.contactGeom.depth / (float)num;
+					terrainFrame.collisionPosition += contact.contactGeom.pos / num;
+					terrainFrame.collisionDepth += contact.contactGeom.depth / num;
 				}
 				contact.contactGeom.depth = Math.Min(MaxDepth, contact.contactGeom.depth);
-				((Joint)contact).Attach(b1, b2);
-                ((Joint)contact).World = world;
-                ((Joint)contact).JointGroup = contactGroup;
+				contact.Attach(b1, b2);
+                contact.World = world;
+                contact.JointGroup = contactGroup;
 			}
 		}
 	}

@@ -90,9 +90,9 @@ namespace GalteZo
         {
             var currentTime = Environment.TickCount;
 
-            int renderTime = currentTime - this.startTime;
+            int elapsedTime = currentTime - this.startTime;
 
-            this.totalTime = this.totalTime + renderTime;
+            this.totalTime = this.totalTime + elapsedTime;
 
             this.iteration++;
         }

@@ -257,8 +257,8 @@ namespace GalteZo
                 return a.RaceIsFinished ? -1 : 1;
             if (a.RaceIsFinished)
                 return a.finalRank.CompareTo(b.finalRank);
-            int distance = b.DistanceTravelled.CompareTo(a.DistanceTravelled);
-            return distance != 0 ? distance : a.currentRank.CompareTo(b.currentRank);
+            int byDistance = b.DistanceTravelled.CompareTo(a.DistanceTravelled);
+            return byDistance != 0 ? byDistance : a.currentRank.CompareTo(b.currentRank);
         }
 
         // Called by a bike crossing the finish line, from any update thread.

@@ -71,7 +71,7 @@ namespace GalteZo {
             medium = (int)(seconds - big * 60);
             small = (int)((seconds - big * 60 - medium) * 100);
         }
-        const float PhysicsStep = 1f / 120f;
+        internal const float PhysicsStep = 1f / 120f;
         // Springs and dampings are given in thousands (force per cm, per cm/s): the bike's suspension tunables (6, 1) then give the
         // ERP and CFM its joints are first set up with (0.1, 0.0011), and carry a 64 kg bike with a few cm of sag.
         const float SpringUnit = 1000f;
@@ -124,7 +124,7 @@ namespace GalteZo {
         internal static int numInputs, numOutputs = 3, numHiddenLayers = 1, numNeuronsPerHiddenLayer = 10, numIterations = 50000;
         internal static float activationMultiplier = 1.2f, activationResponse = 1, inputMultiplier = 1, maxDeltaHeight = 300;
         internal static float[] learningRate = { 0.05f, 0.005f };
-        internal static float[] acceletorMultiplier = { 0.1f };
+        internal static float[] acceleratorMultiplier = { 0.1f };
         // Track centre 5 to 40 m ahead along the way points (cm).
         internal static float[] groundSampleCDist = { 500, 1000, 2000, 3000, 4000 };
         // Ground 2.5 to 20 m ahead of the bike (x right, y forward, cm).

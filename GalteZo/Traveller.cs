@@ -42,8 +42,7 @@ namespace GalteZo
             geom = new Ode.Sphere(space, r);
             geom.Body = body;
 
-            Matrix matrix = Matrix.CreateTranslation(new Vector3(0.0f, 0.0f, -distance));
-            geom.OffsetTransform = matrix;
+            geom.OffsetTransform = Matrix.CreateTranslation(new Vector3(0.0f, 0.0f, -distance));
 
             // Create the AMotor joint that we use to calculate angular acceleration.
             aMotor = new Ode.Joints.AMotor(world, null);
@@ -82,10 +81,10 @@ namespace GalteZo
             }
         }
 
-        internal void SetRotation(Matrix t0, Matrix t2)
+        internal void SetRotation(Matrix frame, Matrix target)
         {
             if (!travelling) {
-                aMotor.SetRotation(t0, t2, 0.001f);
+                aMotor.SetRotation(frame, target, 0.001f);
             }
         }
 
@@ -167,8 +166,7 @@ namespace GalteZo
             distanceVelocity += (f - d) * deltatime;
             distance += distanceVelocity * deltatime;
 
-            Matrix transform = Matrix.CreateTranslation(new Vector3(0.0f, 0.0f, -distance));
-            geom.OffsetTransform = transform;
+            geom.OffsetTransform = Matrix.CreateTranslation(new Vector3(0.0f, 0.0f, -distance));
         }
 
         internal Matrix GetRotation(Vector3 frontOfBike)
@@ -178,12 +176,11 @@ namespace GalteZo
             left.Normalize();
             Vector3 up = Vector3.Cross(front, left);
             up.Normalize();
-            Matrix matrix = new Matrix(
+            return new Matrix(
                 left.X, left.Y, left.Z, 0.0f,
                 up.X, up.Y, up.Z, 0.0f,
                 front.X, front.Y, front.Z, 0.0f,
                 0.0f, 0.0f, 0.0f, 1.0f);
-            return matrix;
         }
     }
 }

@@ -147,7 +147,6 @@ namespace GalteZo
             {
                 gs = tf.GamePad2.GetState();
             }
-            int numFields = tunables.Count;
 
             if (!TF.ProfileOnShoulders || !gs.IsButtonPressed(Buttons2.RightShoulder))
             {
@@ -183,7 +182,6 @@ namespace GalteZo
         public static string ToString()
         {
             stringBuilderAll.Length = 0;
-            int numFields = tunables.Count;
 
             if (!focus)
             {
@@ -305,7 +303,7 @@ namespace GalteZo
         {
             if (tunable.integral)
             {
-                return (float)Math.Floor((float)tunable.value);
+                return (float)Math.Floor(tunable.value);
             }
             return tunable.value;
         }

@@ -17,7 +17,7 @@ namespace GalteZo {
 
     class UserChoice {
 
-        internal Activity selectedActivity = 0;
+        internal Activity selectedActivity = Activity.Race;
         internal int selectedTrack = 0;
         internal int selectedMusic = 2;
         internal int selectedBike = 0;
@@ -26,13 +26,13 @@ namespace GalteZo {
 
         internal int DefaultNumberOfLaps(int track) { if (TF.GuideIsTrialMode && track == 0) { return 2; } return defaultNumberOfLaps[track]; }
         internal int volumeInterface = 10;
-        internal float VolumeInterface { get { return (float)volumeInterface * 0.030f; } }
+        internal float VolumeInterface { get { return volumeInterface * 0.030f; } }
         internal int volumeVoice = 10;
-        internal float VolumeVoice { get { return (float)volumeVoice * 0.030f; } }
+        internal float VolumeVoice { get { return volumeVoice * 0.030f; } }
         internal int volumeMusic = 10;
-        internal float VolumeMusic { get { return (float)volumeMusic * 0.010f; } }
+        internal float VolumeMusic { get { return volumeMusic * 0.010f; } }
         internal int volumeBikeEngines = 10;
-        internal float VolumeBikeEngines { get { return (float)volumeBikeEngines * 0.100f; } }
+        internal float VolumeBikeEngines { get { return volumeBikeEngines * 0.100f; } }
 
         TrackRecord[] bestLaps = new TrackRecord[5];
         TrackRecord[,] bestTotals = new TrackRecord[5, 7];

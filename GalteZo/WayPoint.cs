@@ -32,16 +32,16 @@ namespace GalteZo
 			set
 			{
 				Vector3 dir = value;
-				Vector3 right = Vector3.UnitZ;
-				Vector3 up = Vector3.Cross(dir,right);
-				right = Vector3.Cross(up,dir);
-				up.Normalize();
-				dir.Normalize();
+				Vector3 up = Vector3.UnitZ;
+				Vector3 right = Vector3.Cross(dir,up);
+				up = Vector3.Cross(right,dir);
 				right.Normalize();
+				dir.Normalize();
+				up.Normalize();
 				transform = new Matrix(
-					up.X,up.Y,up.Z,0,
-					dir.X,dir.Y,dir.Z,0,
 					right.X,right.Y,right.Z,0,
+					dir.X,dir.Y,dir.Z,0,
+					up.X,up.Y,up.Z,0,
 					Pos.X,Pos.Y,Pos.Z,1);
 			}
 		}
