@@ -150,7 +150,7 @@ namespace Ode
 
         // state setting
         /// <summary>
-        /// Accumulates force to galtezo accumulator, which is applied to the object on the simulation step.
+        /// Accumulates force to the force accumulator, which is applied to the object on the simulation step.
         /// </summary>
         /// <param name="x">Force on X.</param>
         /// <param name="y">Force on Y.</param>
@@ -188,7 +188,7 @@ namespace Ode
         /// Add a force that acts on a body at a certain position.
         /// </summary>
         /// <param name="relForce">The relative force vector to apply.</param>
-        /// <param name="relPos">The relative position to apply galtezo at.</param>
+        /// <param name="relPos">The relative position to apply the force at.</param>
         public void AddRelForceAtRelPos(dVector3 relForce, dVector3 relPos)
         {
             dVector3 globalForce, globalPos;

@@ -9,7 +9,7 @@ namespace Ode
     public class Cone : Geom
     {
         internal float radius, lz;
-        Sphere sphere;      // stand-in for cone vs box (CollideConeN)
+        Sphere sphere;      // proxy sphere for cone vs box (CollideConeN)
 
         public Cone(Space space, float radius, float length) : base(space, true) {
             type = Class.Cone;

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 
 namespace Ode
 {
-    public struct ContactInfo                   // name free; reached as ContactGeom.info
+    public struct ContactInfo
     {
         public Ode.Joints.SurfaceParameters surface;
         public dVector3 fdir1;
@@ -17,7 +17,7 @@ namespace Ode
         public dVector3 normal;                 // points into g1
         public float depth;
         public Geom g1, g2;
-        public Color color;                     // debug colour (always Color.Black in the code)
+        public Color color;                     // debug colour
         public ContactInfo info;
     }
 

@@ -118,7 +118,7 @@ public abstract class Geom : OdeMath
         }
 
         // Mark all parent spaces dirty.
-        var geom = this as Geom;
+        Geom geom = this;
         var space = geom.parent_space;
         while (space != null && (geom.flags & Flags.GEOM_DIRTY) == 0)
         {
@@ -582,8 +582,7 @@ public abstract class Geom : OdeMath
       offset_posr = new dMatrix();
       dMULTIPLY0_333(ref offset_posr, ref inv_body_posr, ref world_posr);
 
-      dVector3 temp = new dVector3();
-      temp = world_posr.pos - body_posr.pos;
+      dVector3 temp = world_posr.pos - body_posr.pos;
 
       dMULTIPLY0_331(out offset_posr.pos, ref inv_body_posr, ref temp);
     }
@@ -715,7 +714,7 @@ public abstract class Geom : OdeMath
       {
         return body.Quaternion;
       } else {
-        dQuaternion q = new dQuaternion();
+        dQuaternion q;
         recomputePosr();
         dRtoQ(ref final.posr, out q);
         return q;

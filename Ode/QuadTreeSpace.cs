@@ -223,7 +223,7 @@ namespace Ode {
                 this.Parent=Parent;
                 if(Depth > 0) {
                     Children=CurrentBlock;
-                    CurrentBlock+=4;
+                    CurrentBlock+=SPLITS;
                     Vector2 NewExtents = Extents/2;
                     int Index = 0;
                     for(int i = 0;i < 2;i++) {

@@ -18,9 +18,8 @@ namespace Ode
             i = 0;
             while (i < n)
             {
-                var ii = i;
                 {
-                    Geom g = geoms[ii];
+                    Geom g = geoms[i];
                     if (g.IsSpace)
                         ((Space)g).cleanGeoms();
                     g.Clean();

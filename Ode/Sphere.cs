@@ -39,7 +39,7 @@ namespace Ode {
             int numc = CollideSpheres(o1.Position, ((Sphere)o1).Radius,
             o2.Position, ((Sphere)o2).Radius, contacts, cur);
             for(int i = cur;i < (cur+numc);i++) {
-                ContactGeom contact = (ContactGeom)contacts[i];
+                ContactGeom contact = contacts[i];
                 contact.g1=o1;
                 contact.g2=o2;
             }
@@ -153,10 +153,7 @@ namespace Ode {
 
         public static int CollideSpherePlane(Geom o1, Geom o2,
             Geom.CollisionFlags flags, ContactGeomList contacts, int cur) {
-            Sphere r = (Sphere)o1;
-            Plane p = (Plane)o2;
-
-            return r.CollideThisPlane(p, flags, contacts, cur);
+            return ((Sphere)o1).CollideThisPlane((Plane)o2, flags, contacts, cur);
         }
 
         public override float BSRadius {

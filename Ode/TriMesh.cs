@@ -1,6 +1,5 @@
 using MathHelper = Microsoft.Xna.Framework.MathHelper;
 using System;
-using VectorMatrix = Microsoft.Xna.Framework.Matrix;
 using Vector3 = Microsoft.Xna.Framework.Vector3;
 using BoundingBox = Microsoft.Xna.Framework.BoundingBox;
 namespace Ode
@@ -68,13 +67,13 @@ public TriMesh(Space space, TriMeshData triMeshData, ThreadVariables threadVaria
         {
             int numContacts = 0;
 
-            TriMesh o1_ = (TriMesh)o1;
+            TriMesh triMesh = (TriMesh)o1;
             // Here we store o2 temporarilly, so that we could collide TCs' inverse if needed.
             dMatrix posrtemp = o2.final.posr;
 
             // We also store AABBs' state
             Geom.SFAABB tempAABB = o2.aabb;
-            o2.aabb = o1_.triMeshVariables.aabbNew;
+            o2.aabb = triMesh.triMeshVariables.aabbNew;
 
             // Same thing goes for geom flags
             Geom.Flags tempFlags = o2.flags;
@@ -82,17 +81,17 @@ public TriMesh(Space space, TriMeshData triMeshData, ThreadVariables threadVaria
             // Transform space to trimesh's.
 
             // Rotation in, translation is not allowed. d^TPosTR(mP - mC).
-            dVector3 tempV3QuaternionNaming = o2.final.posr.pos - o1_.final.posr.pos;
+            dVector3 tempV3 = o2.final.posr.pos - triMesh.final.posr.pos;
             dMatrix tempdMatrix = new dMatrix();
-            dMULTIPLY1_331(out tempdMatrix.pos, ref o1_.final.posr, ref tempV3QuaternionNaming);
+            dMULTIPLY1_331(out tempdMatrix.pos, ref triMesh.final.posr, ref tempV3);
             
             // d^TRot * cR.
-            dMULTIPLY1_333(ref tempdMatrix, ref o1_.final.posr, ref o2.final.posr);
+            dMULTIPLY1_333(ref tempdMatrix, ref triMesh.final.posr, ref o2.final.posr);
             o2.final.posr = tempdMatrix;      //on niestety nie przez referencje...
             o2.computeAABB();  // Fix global bounding box
             
             // Perform collision queri(es)
-            numContacts = o1_.triMeshData.Collide(o2, flags, contacts, cur, o1_.triMeshVariables);
+            numContacts = triMesh.triMeshData.Collide(o2, flags, contacts, cur, triMesh.triMeshVariables);
             
             // Translate collisions
             for (int iC = 0; iC < numContacts; iC++)
@@ -102,16 +101,16 @@ public TriMesh(Space space, TriMeshData triMeshData, ThreadVariables threadVaria
 
                 // Non rotated position
                 // R * pos
-                dMULTIPLY0_331(out tempV3QuaternionNaming, ref o1_.final.posr, ref pcontact.pos);
+                dMULTIPLY0_331(out tempV3, ref triMesh.final.posr, ref pcontact.pos);
                 // R * pos + T
-                pcontact.pos = tempV3QuaternionNaming + o1_.final.posr.pos;
+                pcontact.pos = tempV3 + triMesh.final.posr.pos;
 
                 // Non rotated normal
                 // Normal
-                dMULTIPLY0_331(out tempV3QuaternionNaming, ref o1_.final.posr, ref pcontact.normal);
+                dMULTIPLY0_331(out tempV3, ref triMesh.final.posr, ref pcontact.normal);
 
-                tempV3QuaternionNaming.Normalize();
-                pcontact.normal = tempV3QuaternionNaming;
+                tempV3.Normalize();
+                pcontact.normal = tempV3;
 
                 pcontact.g1 = o1;
                 pcontact.g2 = o2;

@@ -143,8 +143,8 @@ namespace Ode
 
             Vector3 Center = (aabb.Max + aabb.Min) / 2;
             Vector3 Extents = 1.1f * (aabb.Max - aabb.Min) / 2;
-            int ctemp = 1;
-            b[0].Create(0, this, Center, Extents, -1, treeDepth, ref ctemp);
+            int currentBlock = 1;
+            b[0].Create(0, this, Center, Extents, -1, treeDepth, ref currentBlock);
             for (int iTri = 0; iTri < triCount; iTri++)
             {
                 int block = b[0].GetBlock(ref t[iTri].aabb);
@@ -165,9 +165,9 @@ namespace Ode
         {
             if (e[eN].time != time)
             {
-                Edge v =e[eN];
-                v.time = time;
-                e[eN] = v;
+                Edge edge =e[eN];
+                edge.time = time;
+                e[eN] = edge;
                 triMeshVariables.ce.Add(eN);
             }
         }
@@ -269,13 +269,13 @@ namespace Ode
                 float sign = 1;
                 if (iB1 > iA1)
                 {
-                    this.iA = (int)iA1;
-                    this.iB = (int)iB1;
+                    this.iA = iA1;
+                    this.iB = iB1;
                 }
                 else
                 {
-                    this.iA = (int)iB1;
-                    this.iB = (int)iA1;
+                    this.iA = iB1;
+                    this.iB = iA1;
                     sign = -1;
                 }
 
@@ -348,8 +348,8 @@ namespace Ode
                         {
                             ContactGeom cg = contacts[cur + num];
                             cg.color = Color.Black;
-                            cg.pos = (dVector3)(triMeshData.v[iV]);
-                            cg.depth = (float)(dA);
+                            cg.pos = triMeshData.v[iV];
+                            cg.depth = dA;
                             cg.normal = -(dVector3)(triMeshData.vInfo[iV].Normal);
 
 
@@ -558,7 +558,7 @@ namespace Ode
 
 
 
-                        con1.depth = (float)(cg.depth);
+                        con1.depth = cg.depth;
 
                         num++;
 
@@ -578,7 +578,7 @@ namespace Ode
 
         internal struct Block
         {
-            internal TriMeshData triMesh;
+            internal TriMeshData triMeshData;
 
             internal SFAABB aabb;
 
@@ -594,7 +594,7 @@ namespace Ode
             internal int Children;
 
 
-            internal void Create(int This,TriMeshData triMesh,Vector3 Center,Vector3 Extents,int Parent,int Depth,ref int CurrentBlock)
+            internal void Create(int This,TriMeshData triMeshData,Vector3 Center,Vector3 Extents,int Parent,int Depth,ref int CurrentBlock)
             {
                 this.numTriangles = 0;
                 this.firstTriangle = -1;
@@ -602,7 +602,7 @@ namespace Ode
                 aabb.Min = (dVector3)(Center - Extents);
                 aabb.Max = (dVector3)(Center + Extents);
                 this.This = This;
-                this.triMesh = triMesh;
+                this.triMeshData = triMeshData;
 
 
                 this.Parent = Parent;
@@ -621,7 +621,7 @@ namespace Ode
                                 center.X += x * (extHalf.X * 2);
                                 center.Y += y * (extHalf.Y * 2);
                                 center.Z += z * (extHalf.Z * 2);
-                                this.triMesh.b[Children + num].Create(Children + num, this.triMesh, center, extHalf, this.This, Depth - 1, ref  CurrentBlock);
+                                this.triMeshData.b[Children + num].Create(Children + num, this.triMeshData, center, extHalf, this.This, Depth - 1, ref  CurrentBlock);
                                 num++;
                             }
                 }
@@ -642,20 +642,20 @@ namespace Ode
                 while (i != -1)
                 {
 
-                    num += triMesh.t[i].Collide(o2, flags, contacts, cur + num, triMeshVariables);
-                    i = triMesh.t[i].next;
+                    num += triMeshData.t[i].Collide(o2, flags, contacts, cur + num, triMeshVariables);
+                    i = triMeshData.t[i].next;
 
                 }
                 if (Children != -1)
                 {
                     for (int c = 0; c < TriMeshData.SPLITS; c++)
                     {
-                        if ((this.triMesh.b[Children + c].numTriangles) == 0) continue;
-                        if (this.triMesh.b[Children + c].numTriangles == 1 && this.triMesh.b[Children + c].firstTriangle != -1)
-                            num += this.triMesh.b[Children + c].Collide(o2, flags, contacts, cur + num, triMeshVariables);
+                        if ((this.triMeshData.b[Children + c].numTriangles) == 0) continue;
+                        if (this.triMeshData.b[Children + c].numTriangles == 1 && this.triMeshData.b[Children + c].firstTriangle != -1)
+                            num += this.triMeshData.b[Children + c].Collide(o2, flags, contacts, cur + num, triMeshVariables);
                         else
                         {
-                            var thisaabb = this.triMesh.b[Children + c].aabb;
+                            var thisaabb = this.triMeshData.b[Children + c].aabb;
                             var otheraabb = o2.aabb;
                             if (thisaabb.Min.X > otheraabb.Max.X ||
                                 thisaabb.Max.X < otheraabb.Min.X ||
@@ -664,7 +664,7 @@ namespace Ode
                                 thisaabb.Min.Z > otheraabb.Max.Z ||
                                 thisaabb.Max.Z < otheraabb.Min.Z)
                                 continue;
-                            num += this.triMesh.b[Children + c].Collide(o2, flags, contacts, cur + num, triMeshVariables);
+                            num += this.triMeshData.b[Children + c].Collide(o2, flags, contacts, cur + num, triMeshVariables);
                         }
                     }
                 }
@@ -685,7 +685,7 @@ namespace Ode
 
             internal void AddTriangle(int tri)
             {
-                this.triMesh.t[tri].next = this.firstTriangle;
+                this.triMeshData.t[tri].next = this.firstTriangle;
                 this.firstTriangle = tri;
 
                 //first setup the parent chain automatically
@@ -693,8 +693,8 @@ namespace Ode
                 int curParent = This;
                 do
                 {
-                    this.triMesh.b[curParent].numTriangles++;
-                    curParent = this.triMesh.b[curParent].Parent;
+                    this.triMeshData.b[curParent].numTriangles++;
+                    curParent = this.triMeshData.b[curParent].Parent;
                 } while (curParent != -1);
 
             }
@@ -708,7 +708,7 @@ namespace Ode
                 }
                 if (Parent != -1)
                 {
-                    return this.triMesh.b[Parent].GetBlock(ref aabb2);
+                    return this.triMeshData.b[Parent].GetBlock(ref aabb2);
                 }
                 return This;
 
@@ -719,8 +719,8 @@ namespace Ode
                 {
                     for (int b = 0; b < TriMeshData.SPLITS; b++)
                     {
-                        if (this.triMesh.b[Children + b].Contains(ref aabb2))
-                            return this.triMesh.b[Children + b].GetBlockChild(ref aabb2);
+                        if (this.triMeshData.b[Children + b].Contains(ref aabb2))
+                            return this.triMeshData.b[Children + b].GetBlockChild(ref aabb2);
                     }
                 }
                 return This;

@@ -5,7 +5,7 @@ using Ode.Joints;
 
 namespace Ode
 {
-    public class ContactParameters { public float max_vel, min_depth, erp, cfm; }   // name free; reached as World.contactp
+    public class ContactParameters { public float max_vel, min_depth, erp, cfm; }
 
 
     public class World

@@ -60,8 +60,7 @@ namespace Ode {
         }
 
         public override bool Equals(object obj) {
-            dQuaternion o = (dQuaternion)obj;
-            return Equals(o);
+            return Equals((dQuaternion)obj);
         }
 
         public bool Equals(dQuaternion other) {

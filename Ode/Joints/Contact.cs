@@ -14,7 +14,7 @@ namespace Ode.Joints
     /// Contact joint: a non-penetration row along contactGeom.normal (which points into g1 = body 0) and up to two friction rows.
     public class Contact : Joint
     {
-        public Contact(World world, JointGroup group) : base(world, group) { init(); }   // (unreferenced) created by JointGroup.GetNewContact()
+        public Contact(World world, JointGroup group) : base(world, group) { init(); }   // created by JointGroup.GetNewContact()
         public ContactGeom contactGeom;
 
         internal override void init() {

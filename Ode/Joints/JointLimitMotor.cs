@@ -8,7 +8,7 @@ namespace Ode.Joints
     public class JointLimitMotor
     {
         public float vel, fmax, lostop, histop, fudge_factor, normal_cfm, stop_erp, stop_cfm, bounce;
-        public float suspension_erp, suspension_cfm, suspension_preload;   // (unreferenced) Hinge2 may keep these itself
+        public float suspension_erp, suspension_cfm, suspension_preload;   // Hinge2's suspension
         public int limit; public float limit_err;
 
         public void init(World world) {

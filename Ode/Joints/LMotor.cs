@@ -142,13 +142,11 @@ namespace Ode.Joints
 
             this.rel[anum] = rel;
 
-            dVector3 r = a;
-
             if (rel > 0) {
-                if (rel == 1) OdeMath.dMULTIPLY1_331(out axis[anum], ref node0.body.p.posr, ref r);
-                else OdeMath.dMULTIPLY1_331(out axis[anum], ref node1.body.p.posr, ref r);
+                if (rel == 1) OdeMath.dMULTIPLY1_331(out axis[anum], ref node0.body.p.posr, ref a);
+                else OdeMath.dMULTIPLY1_331(out axis[anum], ref node1.body.p.posr, ref a);
             }
-            else axis[anum] = r;
+            else axis[anum] = a;
             OdeMath.dNormalize3(ref axis[anum]);
         }
 
@@ -181,11 +179,9 @@ namespace Ode.Joints
 
         public dVector3 GetAxis(int anum)
         {
-            dVector3 a = new dVector3();
             if (anum < 0) anum = 0;
             if (anum > 2) anum = 2;
-            a = axis[anum];
-            return a;
+            return axis[anum];
         }
 
         public float GetParam(Param parameter)
